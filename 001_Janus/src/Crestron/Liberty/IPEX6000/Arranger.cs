@@ -29,7 +29,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
             _videoFormats.Add("SYNC_SCALE_VIDEO_FORMATS", SYNC_SCALE_VIDEO_FORMATS);
             _videoFormats.Add("FAST_VIDEO_FORMATS", FAST_VIDEO_FORMATS);
 
-            _videoSettings = new VideoSettings(SYNC_SCALE_VIDEO_FORMATS, FAST_VIDEO_FORMATS);
+            _videoSettings = new VideoSettings(FAST_VIDEO_FORMATS, SYNC_SCALE_VIDEO_FORMATS);
             _videoSettings.AddVideoMode("Fast", VIDEO_MODE_FAST);
             _videoSettings.AddVideoMode("Sync Scale", VIDEO_MODE_SYNC_SCALE);
             _videoSettings.AddVideoMode("Sync", VIDEO_MODE_SYNC);

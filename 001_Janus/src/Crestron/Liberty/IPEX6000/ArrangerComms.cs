@@ -8,7 +8,6 @@ using System.Timers;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.CrestronSockets;
 using Crestron.SimplSharp.CrestronIO;
-using Crestron.SimplSharp.CrestronWebSocketClient;
 using Janus.Debug;
 
 #endregion
@@ -108,6 +107,8 @@ namespace Janus.Crestron.Liberty.IPEX6000
             Arranger.Instance().SwitchFeedback += ArrangerComms_SwitchFeedback;
             Arranger.Instance().InputHotplug += ArrangerComms_InputHotplug;
             Arranger.Instance().OutputHotplug += ArrangerComms_OutputHotplug;
+            Arranger.Instance().InputOnlineState += ArrangerComms_InputOnlineState;
+            Arranger.Instance().OutputOnlineState += ArrangerComms_OutputOnlineState;
 
             Arranger.Instance().SerialDataFeedback += ArrangerComms_SerialDataFeedback;
         }
@@ -137,6 +138,23 @@ namespace Janus.Crestron.Liberty.IPEX6000
             if (InputDetectFeedbackDelegate != null && e.ExpectIntegers(2))
             {
                 InputDetectFeedbackDelegate(e.Integers[0], e.Integers[1]);
+            }
+        }
+
+        private void ArrangerComms_OutputOnlineState(object sender, SimplPlusEvent e)
+        {
+            // Online feedback needs two integers, passed in event order.
+            if (OutputOnlineFeedbackDelegate != null && e.ExpectIntegers(2))
+            {
+                OutputOnlineFeedbackDelegate(e.Integers[0], e.Integers[1]);
+            }
+        }
+
+        private void ArrangerComms_InputOnlineState(object sender, SimplPlusEvent e)
+        {
+            if (InputOnlineFeedbackDelegate != null && e.ExpectIntegers(2))
+            {
+                InputOnlineFeedbackDelegate(e.Integers[0], e.Integers[1]);
             }
         }
 

@@ -10,9 +10,9 @@ using Janus.MessageHandler;
 
 namespace Janus.Crestron.Liberty.IPEX6000
 {
-    internal class CustomMessageHandler : MessageHandler
+    internal class CustomMessageHandler : MessageHandler.MessageHandler
     {
-        private static readonly Debug DBG = new Debug(typeof(CustomMessageHandler).FullName);
+        private static readonly Debug.Debug DBG = new Debug.Debug(typeof(CustomMessageHandler).FullName);
 
         private const int AWAITING_STARTUP_BANNER = 3;
         private const int CMD_TIMEOUT = 3000;

@@ -5,8 +5,6 @@ using Crestron.RAD.Common.Attributes.Programming;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common.Transports;
 using Crestron.RAD.Common.BasicDriver;
-using Crestron.RAD.DeviceTypes.MediaDistribution;
-using Crestron.RAD.DeviceTypes.Video;
 
 namespace Janus.Crestron.Liberty.IPEX6000
 {

@@ -1,4 +1,3 @@
-using Crestron.SimplSharp.CrestronXmlLinq;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -50,11 +49,13 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 							context.Response.Write(jsonDeviceList, true);
 							return;
 						case "rx_settings":
+						{
 							context.Response.StatusCode = 200;
 							context.Response.ContentType = "application/json";
 							string jsonSettings = JsonConvert.SerializeObject(_arranger._matrixSettings);
 							context.Response.Write(jsonSettings, true);
 							return;
+						}
 						case "video_settings":
 							context.Response.StatusCode = 200;
 							context.Response.ContentType = "application/json";

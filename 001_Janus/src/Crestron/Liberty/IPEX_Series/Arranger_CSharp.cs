@@ -16,6 +16,7 @@ using Janus.Crestron.Liberty.IPEX_Series;
 using Janus.Debug;
 using Janus.Discovery;
 using Janus.Utils;
+using SimplPlusEvent = Janus.Crestron.Liberty.IPEX6000.SimplPlusEvent;
 
 namespace Janus.Crestron.Liberty.IPEX_Series
 {
@@ -143,9 +144,9 @@ namespace Janus.Crestron.Liberty.IPEX_Series
         {
             byte[] d = Encoding.UTF8.GetBytes(data);
             // Each UTF-8 byte becomes a lowercase \xNN escape; BitConverter puts no separator
-            // before the first byte, so only bytes after the first get the prefix. For "AB" this
-            // gives "41\x42".
-            string value = BitConverter.ToString(d).Replace("-", "\\x").ToLower();
+            // before the first byte, so that one gets its prefix here. For "AB" this gives
+            // "\x41\x42".
+            string value = "\\x" + BitConverter.ToString(d).Replace("-", "\\x").ToLower();
             cmd = String.Format("send serial {0} \"{1}\"\r", device, value);
         }
 
@@ -648,6 +649,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 
         public void CustomCommand(string cmd)
         {
+            Arranger.Instance().CustomCommand(cmd);
         }
         
         bool _disposed = false;

@@ -1,8 +1,6 @@
 using System;
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.Common.Interfaces;
-using Crestron.RAD.DeviceTypes.Switcher;
-using Crestron.RAD.ProgramLibrary.Command;
 using Newtonsoft.Json;
 
 namespace Janus.Crestron.Liberty.IPEX_Series

@@ -1,5 +1,4 @@
 using Crestron.RAD.Common.Interfaces;
-using Crestron.RAD.Common.Interfaces.ExtensionDevice;
 using Crestron.RAD.DeviceTypes.Gateway;
 using Crestron.SimplSharp;
 using Janus.Debug;

@@ -19,6 +19,7 @@ using Janus.MessageHandler;
 using Janus.Utils;
 
 using Janus.Comms;
+using SimplPlusEvent = Janus.Crestron.Liberty.IPEX6000.SimplPlusEvent;
 
 using Newtonsoft.Json;
 
@@ -1307,6 +1308,15 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             }
         }
 
+        public void CustomCommand(string cmd)
+        {
+            DBG.d(string.Format("CustomCommand : {0}", cmd));
+            if (!string.IsNullOrEmpty(cmd))
+            {
+                _msgHandler.SendMessage(cmd, "SEND_CUSTOM_CMD");
+            }
+        }
+
         public void SendVolume(ushort level, string device)
         {
             DBG.v(string.Format("SendVolume: level {0} device: {1}", level, device));
@@ -1842,7 +1852,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             context.Response.StatusCode = statusCode;
             context.Response.Write(response, true);
         }
-        public void HandleCwsContext(Object objContext)
+        public void HandleCwsContext(HttpCwsContext objContext)
         {
             HttpCwsContext context = (HttpCwsContext)objContext;
             DBG.d(string.Format("Liberty Handling : {0}", context.Request.Path));

@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Threading;
+
+namespace Tests
+{
+    static class Support
+    {
+        /// <summary>Points the processor stand-ins at a folder and a web port of this test run.</summary>
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            Environment.SetEnvironmentVariable("CRESTRON_FILES_DIR", Path.Combine(Path.GetTempPath(), "janus-tests-" + Guid.NewGuid().ToString("N")));
+            Environment.SetEnvironmentVariable("CRESTRON_WEB_PORT", FreePort().ToString());
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>A GET to the processor's web server; the path starts after the host.</summary>
+        public static (int status, string body) Get(string path)
+        {
+            using (var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }))
+            {
+                var response = client.GetAsync("http://127.0.0.1:" + Environment.GetEnvironmentVariable("CRESTRON_WEB_PORT") + path).Result;
+                return ((int)response.StatusCode, response.Content.ReadAsStringAsync().Result);
+            }
+        }
+
+        public static bool WaitFor(Func<bool> condition, int milliseconds = 5000)
+        {
+            var deadline = DateTime.Now.AddMilliseconds(milliseconds);
+            while (!condition())
+            {
+                if (DateTime.Now > deadline)
+                    return false;
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+    }
+
+    /// <summary>A line peer in the controller's place: the test reads what it gets and sends what it wants.</summary>
+    class LinePeer : IDisposable
+    {
+        readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        TcpClient _client;
+        readonly StringBuilder _pending = new StringBuilder();
+
+        public LinePeer()
+        {
+            _listener.Start();
+        }
+
+        public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
+
+        public void Accept(int milliseconds = 5000)
+        {
+            var accept = _listener.AcceptTcpClientAsync();
+            if (!accept.Wait(milliseconds))
+                throw new TimeoutException("no connection");
+            _client = accept.Result;
+            _pending.Clear();
+        }
+
+        public void Send(string line)
+        {
+            byte[] bytes = Encoding.Latin1.GetBytes(line + "\r");
+            _client.GetStream().Write(bytes, 0, bytes.Length);
+        }
+
+        /// <summary>The next line received, or null when none came in time.</summary>
+        public string ReadLine(int milliseconds = 3000)
+        {
+            var deadline = DateTime.Now.AddMilliseconds(milliseconds);
+            var buffer = new byte[1];
+            while (true)
+            {
+                string text = _pending.ToString();
+                int end = text.IndexOf('\r');
+                if (end >= 0)
+                {
+                    _pending.Remove(0, end + 1);
+                    return text.Substring(0, end);
+                }
+                int left = (int)(deadline - DateTime.Now).TotalMilliseconds;
+                if (left <= 0)
+                    return null;
+                _client.ReceiveTimeout = left;
+                try
+                {
+                    if (_client.GetStream().Read(buffer, 0, 1) == 0)
+                        return null;
+                }
+                catch (IOException)
+                {
+                    return null;
+                }
+                _pending.Append((char)buffer[0]);
+            }
+        }
+
+        public void Drop()
+        {
+            _client.Close();
+        }
+
+        public void Dispose()
+        {
+            if (_client != null)
+                _client.Close();
+            _listener.Stop();
+        }
+    }
+}
