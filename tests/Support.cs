@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -6,6 +7,9 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+
+// The Arrangers and the debug level are process-wide, so the tests of a project run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Tests
 {
@@ -48,6 +52,38 @@ namespace Tests
                 Thread.Sleep(20);
             }
             return true;
+        }
+    }
+
+    /// <summary>What a test has seen arrive, one line a report.</summary>
+    public class Recorder
+    {
+        readonly List<string> _seen = new List<string>();
+
+        public void Add(string report)
+        {
+            lock (_seen)
+                _seen.Add(report);
+        }
+
+        public bool Has(string report)
+        {
+            lock (_seen)
+                return _seen.Contains(report);
+        }
+
+        public bool WaitFor(string report, int milliseconds = 3000)
+        {
+            return Support.WaitFor(() => Has(report), milliseconds);
+        }
+    }
+
+    static class BoxExtensions
+    {
+        /// <summary>Whether the box got the line, waiting for it a while.</summary>
+        public static bool Got(this ControllerBox box, string line, int milliseconds = 3000)
+        {
+            return Support.WaitFor(() => { lock (box.Received) return box.Received.Contains(line); }, milliseconds);
         }
     }
 

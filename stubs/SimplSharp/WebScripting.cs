@@ -1,6 +1,6 @@
 // Stand-in for the processor's web-scripting server (namespace Crestron.SimplSharp.WebScripting):
 // every registered path is served under /cws/ on CRESTRON_IP_ADDRESS:CRESTRON_WEB_PORT, and each
-// request below it reaches the server's handler. Request.Path is the path after /cws.
+// request below it reaches the server's handler. Request.Path is the decoded path after /cws.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -49,7 +49,7 @@ namespace Crestron.SimplSharp.WebScripting
 
         static void Dispatch(HttpListenerContext listenerContext)
         {
-            string path = listenerContext.Request.Url.AbsolutePath.Substring("/cws".Length);
+            string path = Uri.UnescapeDataString(listenerContext.Request.Url.AbsolutePath).Substring("/cws".Length);
             HttpCwsServer server;
             lock (_servers)
                 server = _servers.Values.Where(s => path == s.Path || path.StartsWith(s.Path + "/"))
