@@ -33,8 +33,17 @@ namespace Crestron.RAD.DeviceTypes.AudioVideoSwitcher
             {
                 _protocol = value;
                 _protocol.Extenders = Extenders;
+                _protocol.ConnectedChanged += connected =>
+                {
+                    var handler = ConnectedChanged;
+                    if (handler != null)
+                        handler(connected);
+                };
             }
         }
+
+        /// <summary>What the host shows of the driver's connection.</summary>
+        public event Action<bool> ConnectedChanged;
 
         /// <summary>What the host shows of the driver's user attributes (id, label, value).</summary>
         public event Action<string, string, string> UserAttributeChanged;

@@ -64,10 +64,6 @@ namespace Crestron.RAD.Common.Interfaces
     public interface ISerial
     {
     }
-
-    public interface IComPort
-    {
-    }
 }
 
 namespace Crestron.RAD.Common.ExtensionMethods
@@ -83,6 +79,10 @@ namespace Crestron.RAD.Common.ExtensionMethods
 
 namespace Crestron.RAD.Common.Transports
 {
+    public interface IComPort
+    {
+    }
+
     public interface ISerialTransport
     {
         void Start();

@@ -1,21 +1,33 @@
 namespace SwitcherSolution
 {
     using System;
+    using System.Net;
     using Crestron.RAD.Common;
     using Crestron.RAD.Common.Enums;
-    using Crestron.RAD.Common.Exceptions;
     using Crestron.RAD.Common.Interfaces;
-    using Crestron.RAD.Common.Interfaces.MediaPresets;
-    using Crestron.RAD.Common.Logging;
     using Crestron.RAD.Common.Transports;
     using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
     using Crestron.RAD.DeviceTypes.AudioVideoSwitcher.Extender;
-    using Crestron.RAD.DeviceTypes.AudioVideoSwitcher.Input;
     using Janus.Crestron.Liberty.IPEX6000;
     using Crestron.SimplSharp;
 
     public class Switcher : AAudioVideoSwitcher
     {
+        /// <summary>
+        /// Called by the host with the controller's address and port: the protocol links to the
+        /// controller through an ArrangerComms of its own, and the web configuration link is set.
+        /// The driver path is the driver's folder under the processor's UsedThirdPartyDrivers.
+        /// </summary>
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            var transport = new TcpTransport();
+            Port = port;
+            ConnectionTransport = transport;
+            DeviceProtocol = new SwitcherProtocol(transport, Id, ipAddress.ToString(), port, 8, GetType().Name);
+            DeviceProtocol.Initialize(DriverData);
+            _setConfigUrl();
+        }
+
         public void _setConfigUrl()
         {
             // Adapter 0 is read, so the URL uses the processor's first Ethernet interface.

@@ -24,7 +24,7 @@ namespace SwitcherSolution
     {
         protected static readonly Debug DBG = Debug.DBG;
 
-        public IPEX6000.ArrangerComms instance;
+        public ArrangerComms instance;
         protected IComPort _comPort;
         protected SimplTransport _simplComPort;
         protected string _ipAddress;
@@ -92,6 +92,7 @@ namespace SwitcherSolution
             // Subscribe before connecting so serial data that arrives as soon as the link opens is
             // not lost.
             instance.ReceiveSerialData += instance_ReceiveSerialData;
+            Arranger.Instance().ConnectionStatus += instance_ConnectionStatus;
             instance.CreateTCPConnection(_ipAddress, (ushort)_port);
         }
 
