@@ -104,6 +104,7 @@ namespace Janus.MessageHandler
                 stopTimer(ref _reconnectTimer);
             }
             Disconnect(true);
+            SetConnectState(0);
         }
 
         void connect()

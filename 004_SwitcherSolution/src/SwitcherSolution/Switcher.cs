@@ -5,10 +5,10 @@ using Crestron.RAD.Common.Transports;
 using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
 using Crestron.RAD.Common.ExtensionMethods;
 using System;
+using System.Net;
 using Crestron.SimplSharp;
-using Janus.Crestron.Liberty.IPEX_Series.Arranger;
+using static Janus.Crestron.Liberty.IPEX_Series.Arranger;
 using Janus.Crestron.Liberty.IPEX_Series;
-using Crestron.RAD.Common.Exceptions;
 
 namespace SwitcherSolution
 {
@@ -31,6 +31,22 @@ namespace SwitcherSolution
             {
                 return ModelID.VMA2100_VMA3000;
             }
+        }
+
+        /// <summary>
+        /// Called by the host with the controller's address and port. The protocol connects a
+        /// moment later with this driver's model; once it has, the web configuration link is set.
+        /// The driver path is the driver's folder on the processor.
+        /// </summary>
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            var transport = new TcpTransport();
+            Port = port;
+            ConnectionTransport = transport;
+            var protocol = new SwitcherProtocol(transport, Id, ipAddress.ToString(), port, SwitcherSize, Model, "/user/Data/UsedThirdPartyDrivers/" + GetType().Name);
+            protocol.OnStarted += switcherProtocol_OnStarted;
+            DeviceProtocol = protocol;
+            DeviceProtocol.Initialize(DriverData);
         }
 
         private void switcherProtocol_OnStarted(object sender, EventArgs e)

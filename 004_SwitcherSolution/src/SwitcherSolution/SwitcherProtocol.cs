@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Crestron.RAD.Common.Attributes.Programming;
 using Crestron.RAD.Common.Enums;
-using Crestron.RAD.Common.Exceptions;
 using Crestron.RAD.Common.ExtensionMethods;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common.Transports;
@@ -11,9 +10,10 @@ using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
 using Crestron.RAD.DeviceTypes.AudioVideoSwitcher.Extender;
 using Crestron.SimplSharp;
 using Janus.Crestron.Liberty.IPEX_Series;
-using Janus.Crestron.Liberty.IPEX_Series.Arranger;
+using static Janus.Crestron.Liberty.IPEX_Series.Arranger;
 using Janus.Debug;
 using Janus.Timer;
+using SimplPlusEvent = Janus.Crestron.Liberty.IPEX6000.SimplPlusEvent;
 
 namespace SwitcherSolution
 {
@@ -273,12 +273,13 @@ namespace SwitcherSolution
                 // ASCII encoding replaces characters above 127 with '?'.
                 byte[] byteArray = System.Text.Encoding.ASCII.GetBytes(data);
 
-                // The payload is sent as escaped hex text; the leading "\\x" is added because the
-                // hexify separator goes only between bytes.
+                // The escaped hex text is logged; the leading "\\x" is added because the hexify
+                // separator goes only between bytes. The data itself is sent, as the IPEX5100
+                // model escapes it.
                 string hexString = "\\x" + Debug.hexify(byteArray, 64u, "\\x");
 
                 DBG.i(string.Format("SendDataToComPort Hexify : {0} - {1}", port.Id, hexString));
-                instance.SendSerialData(direction, portId, hexString);
+                instance.SendSerialData(direction, portId, data);
             }
         }
 

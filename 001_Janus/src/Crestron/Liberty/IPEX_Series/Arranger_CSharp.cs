@@ -746,8 +746,8 @@ namespace Janus.Crestron.Liberty.IPEX_Series
         }
 
         /// <summary>
-        /// Only the flag is set; there are no resources to release and the event subscriptions stay
-        /// in place.
+        /// The shared Arranger is disposed, which closes its link; the event subscriptions stay in
+        /// place.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -755,6 +755,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             {
                 // Note disposing has been done
                 _disposed = true;
+                Arranger.Instance().Dispose();
             }
         }
 

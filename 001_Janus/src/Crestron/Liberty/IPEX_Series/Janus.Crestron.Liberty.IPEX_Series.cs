@@ -26,12 +26,26 @@ using Newtonsoft.Json;
 
 namespace Janus.Crestron.Liberty.IPEX_Series
 {
+    /// <summary>
+    /// What a switcher driver routes, as the switch types SingleSwitch takes; audio goes as the
+    /// two audio switches.
+    /// </summary>
+    public enum eRouteType
+    {
+        AudioLeft = 1,
+        AudioRight = 2,
+        VideoOnly = 3
+    }
+
     public class Arranger : IDisposable, IJanusCws
     {
         public enum ModelID
         {
             IPEX6000,
-            IPEX5100
+            IPEX5100,
+            // The names the switcher drivers give their models.
+            IPEX5100_32x32_IP = IPEX5100,
+            VMA2100_VMA3000
         }
 
         protected static readonly Janus.Debug.Debug DBG = new Janus.Debug.Debug(typeof(Arranger).FullName);

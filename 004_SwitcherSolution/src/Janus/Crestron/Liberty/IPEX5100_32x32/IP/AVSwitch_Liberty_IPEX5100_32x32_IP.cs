@@ -4,7 +4,7 @@ using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common.Transports;
 using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
 using Janus.Crestron.Liberty.IPEX_Series;
-using Janus.Crestron.Liberty.IPEX_Series.Arranger;
+using static Janus.Crestron.Liberty.IPEX_Series.Arranger;
 using SwitcherSolution;
 
 namespace Janus.Crestron.Liberty.IPEX5100_32x32.IP
