@@ -18,6 +18,11 @@ namespace Crestron.RAD.Common
         }
 
         public Enums.OperationResultCode Code { get; private set; }
+
+        public override string ToString()
+        {
+            return Code.ToString();
+        }
     }
 }
 

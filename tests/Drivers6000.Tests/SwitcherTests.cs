@@ -1,22 +1,35 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using Crestron.RAD.DeviceTypes.AudioVideoSwitcher.Extender;
+using Janus.Crestron.Liberty.IPEX6000;
 using Janus.Crestron.Liberty.IPEX6000_8x8.IP;
 using Xunit;
 
 namespace Tests
 {
-    /// <summary>The part-002 switcher driver as the host starts it, linked to a box with the older firmware.</summary>
-    public class Switcher6000
+    /// <summary>
+    /// The part-002 switcher driver and the part-003 extension as the host runs them in one program,
+    /// linked to a box with the older firmware. The extension starts first.
+    /// </summary>
+    public class Drivers6000
     {
         public readonly ControllerBox Box = new ControllerBox(ControllerBox.DEFAULT_DEVICES, new string[0], true);
         public readonly AVSwitch_Liberty_IPEX6000_8x8_IP Driver = new AVSwitch_Liberty_IPEX6000_8x8_IP();
+        public readonly Extention_Liberty_IPEX6000_IP Extension = new Extention_Liberty_IPEX6000_IP();
         public readonly Recorder Seen = new Recorder();
+        public readonly Dictionary<string, object> Screen = new Dictionary<string, object>();
+        public int BoxPort;
 
-        public Switcher6000()
+        public Drivers6000()
         {
+            Extension.Committed += (key, value) => { lock (Screen) Screen[key] = value; };
+            Extension.ConnectedChanged += connected => Seen.Add("extension connected " + connected);
+            Extension.Initialize();
+            Seen.Add("extension started, connected " + Extension.Connected);
+
             // As the host does from the driver's definition: an extender per input and output.
             for (int i = 1; i <= 8; i++)
             {
@@ -25,7 +38,8 @@ namespace Tests
             }
             Driver.ConnectedChanged += connected => Seen.Add("connected " + connected);
             Driver.UserAttributeChanged += (id, label, value) => Seen.Add(id + ": " + value);
-            Driver.Initialize(IPAddress.Loopback, Box.Start(0));
+            BoxPort = Box.Start(0);
+            Driver.Initialize(IPAddress.Loopback, BoxPort);
             Seen.WaitFor("connected True");
             // The devices are known once the box has been asked about the last of them.
             Box.Got("get display_status RX4_Office");
@@ -46,17 +60,17 @@ namespace Tests
         }
     }
 
-    [CollectionDefinition("Switcher6000")]
-    public class CollectionSwitcher6000 : ICollectionFixture<Switcher6000>
+    [CollectionDefinition("Drivers6000")]
+    public class CollectionDrivers6000 : ICollectionFixture<Drivers6000>
     {
     }
 
-    [Collection("Switcher6000")]
+    [Collection("Drivers6000")]
     public class SwitcherTests
     {
-        readonly Switcher6000 _switcher;
+        readonly Drivers6000 _switcher;
 
-        public SwitcherTests(Switcher6000 switcher)
+        public SwitcherTests(Drivers6000 switcher)
         {
             _switcher = switcher;
         }

@@ -4,7 +4,6 @@ using Crestron.RAD.Common;
 using Crestron.RAD.Common.Attributes.Programming;
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.Common.Enums;
-using Crestron.RAD.Common.Interfaces.ExtensionDevice;
 using Crestron.RAD.Common.Transports;
 using Crestron.RAD.DeviceTypes.ExtensionDevice;
 using Crestron.SimplSharp;

@@ -61,8 +61,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
         {
             get
             {
-                // This reads the shared Arranger's state, so all instances report the same value.
-                return Arranger.Instance().Connected.Value;
+                // This reads the shared Arranger's state, so all instances report the same value;
+                // a link that has not reported yet is not connected.
+                return Arranger.Instance().Connected.GetValueOrDefault();
             }
         }
 
