@@ -1,12 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
+using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
+using Crestron.RAD.DeviceTypes.AudioVideoSwitcher.Extender;
 
 // The Arrangers and the debug level are process-wide, so the tests of a project run one at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -40,6 +43,51 @@ namespace Tests
                 var response = client.GetAsync("http://127.0.0.1:" + Environment.GetEnvironmentVariable("CRESTRON_WEB_PORT") + path).Result;
                 return ((int)response.StatusCode, response.Content.ReadAsStringAsync().Result);
             }
+        }
+
+        /// <summary>What the console printed while the action ran; the debug level is set back to i.</summary>
+        public static string Console(Action action)
+        {
+            TextWriter console = System.Console.Out;
+            var output = new StringWriter();
+            System.Console.SetOut(output);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                System.Console.SetOut(console);
+                Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "i" });
+            }
+            return output.ToString();
+        }
+
+        /// <summary>
+        /// Gives a switcher driver its extenders as the host does from the driver's definition, and
+        /// records what arrives on their COM ports and their volume and mute.
+        /// </summary>
+        public static void AddExtenders(AAudioVideoSwitcher driver, int count, Recorder seen)
+        {
+            for (int i = 1; i <= count; i++)
+            {
+                driver.Extenders.Add(Extender("INPUT#" + i, seen, new AudioVideoExtenderComPort("COMM_IN#" + i)));
+                driver.Extenders.Add(Extender("OUTPUT#" + i, seen, new AudioVideoExtenderComPort("COMM_OUT#" + i), new AudioVideoExtenderCecPort("cecOutput" + i)));
+            }
+        }
+
+        static AudioVideoExtender Extender(string id, Recorder seen, params AudioVideoExtenderPort[] ports)
+        {
+            var extender = new AudioVideoExtender(id);
+            extender.Ports.AddRange(ports);
+            foreach (var port in ports.OfType<AudioVideoExtenderComPort>())
+                port.IncomingData += (p, data) => seen.Add(p.Id + " got " + data);
+            return extender;
+        }
+
+        public static AudioVideoExtenderPort Port(this AAudioVideoSwitcher driver, string id)
+        {
+            return driver.Extenders.SelectMany(e => e.Ports).First(p => p.Id == id);
         }
 
         public static bool WaitFor(Func<bool> condition, int milliseconds = 5000)

@@ -23,27 +23,15 @@ namespace Tests
 
         public Switcher5100()
         {
-            for (int i = 1; i <= Driver.SwitcherSize; i++)
-            {
-                Driver.Extenders.Add(Extender("INPUT#" + i, new AudioVideoExtenderComPort("COMM_IN#" + i)));
-                Driver.Extenders.Add(Extender("OUTPUT#" + i, new AudioVideoExtenderComPort("COMM_OUT#" + i), new AudioVideoExtenderCecPort("cecOutput" + i)));
-            }
+            Support.AddExtenders(Driver, Driver.SwitcherSize, Seen);
+            foreach (AudioVideoExtender extender in Driver.Extenders)
+                extender.StateChanged += e => Seen.Add(e.ApiIdentifier + " volume " + e.Volume + " muted " + e.Muted);
             Driver.ConnectedChanged += connected => Seen.Add("connected " + connected);
             Driver.UserAttributeChanged += (id, label, value) => Seen.Add(id + ": " + label + " " + value);
             Driver.Initialize(IPAddress.Loopback, Box.Start(0));
             ConnectedWithinHalfASecond = Seen.WaitFor("connected True", 500);
             Seen.WaitFor("connected True");
             Box.Got("get display_status RX2_Bar");
-        }
-
-        AudioVideoExtender Extender(string id, params AudioVideoExtenderPort[] ports)
-        {
-            var extender = new AudioVideoExtender(id);
-            extender.Ports.AddRange(ports);
-            extender.StateChanged += e => Seen.Add(e.ApiIdentifier + " volume " + e.Volume + " muted " + e.Muted);
-            foreach (var port in ports.OfType<AudioVideoExtenderComPort>())
-                port.IncomingData += (p, data) => Seen.Add(p.Id + " got " + data);
-            return extender;
         }
 
         public AudioVideoExtender Get(string id)
@@ -125,10 +113,9 @@ namespace Tests
         [Fact]
         public void Text_goes_both_ways_through_COM_ports_and_CEC_goes_out_as_hex()
         {
-            var port = _switcher.Get("OUTPUT#2").Ports;
-            _switcher.Driver.SendToPort(port.First(p => p.Id == "COMM_OUT#2"), "Hello");
+            _switcher.Driver.SendToPort(_switcher.Driver.Port("COMM_OUT#2"), "Hello");
             Assert.True(_switcher.Box.Got("send serial RX2_Bar \"\\x48\\x65\\x6c\\x6c\\x6f\""));
-            _switcher.Driver.SendToPort(port.First(p => p.Id == "cecOutput2"), "AB");
+            _switcher.Driver.SendToPort(_switcher.Driver.Port("cecOutput2"), "AB");
             Assert.True(_switcher.Box.Got("send cec RX2_Bar 4142"));
 
             _switcher.Box.Send("notify serial 'RX2_Bar' OK>");
@@ -140,22 +127,14 @@ namespace Tests
         [Fact]
         public void Support_attribute_runs_debug_commands_and_an_empty_value_is_ignored()
         {
-            TextWriter console = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
+            string output = Support.Console(() =>
             {
-                _switcher.Driver.SetUserAttribute("Support", "debug e");
-                _switcher.Driver.SetUserAttribute("Support", null);
-                _switcher.Driver.RouteAudioInput("input1", "output1");
-            }
-            finally
-            {
-                Console.SetOut(console);
-                Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "i" });
-            }
-            Assert.Contains("debug level: e", output.ToString());
-            Assert.DoesNotContain("RouteAudioInput", output.ToString());
+            _switcher.Driver.SetUserAttribute("Support", "debug e");
+            _switcher.Driver.SetUserAttribute("Support", null);
+            _switcher.Driver.RouteAudioInput("input1", "output1");
+            });
+            Assert.Contains("debug level: e", output);
+            Assert.DoesNotContain("RouteAudioInput", output);
         }
 
         [Fact]

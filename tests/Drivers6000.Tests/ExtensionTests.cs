@@ -50,19 +50,11 @@ namespace Tests
             _drivers.Extension.DoCommand("PresetButton3Press");
             Assert.True(_drivers.Box.Got("preset load wallc"));
 
-            TextWriter console = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
+            string output = Support.Console(() =>
             {
-                _drivers.Extension.SetUserAttribute("Support", "debug e");
-            }
-            finally
-            {
-                Console.SetOut(console);
-                Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "i" });
-            }
-            Assert.Contains("debug level: e", output.ToString());
+            _drivers.Extension.SetUserAttribute("Support", "debug e");
+            });
+            Assert.Contains("debug level: e", output);
         }
 
         [Fact]

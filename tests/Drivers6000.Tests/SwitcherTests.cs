@@ -30,12 +30,7 @@ namespace Tests
             Extension.Initialize();
             Seen.Add("extension started, connected " + Extension.Connected);
 
-            // As the host does from the driver's definition: an extender per input and output.
-            for (int i = 1; i <= 8; i++)
-            {
-                Driver.Extenders.Add(Extender("INPUT#" + i, new AudioVideoExtenderComPort("COMM_IN#" + i)));
-                Driver.Extenders.Add(Extender("OUTPUT#" + i, new AudioVideoExtenderComPort("COMM_OUT#" + i), new AudioVideoExtenderCecPort("cecOutput" + i)));
-            }
+            Support.AddExtenders(Driver, 8, Seen);
             Driver.ConnectedChanged += connected => Seen.Add("connected " + connected);
             Driver.UserAttributeChanged += (id, label, value) => Seen.Add(id + ": " + value);
             BoxPort = Box.Start(0);
@@ -43,20 +38,6 @@ namespace Tests
             Seen.WaitFor("connected True");
             // The devices are known once the box has been asked about the last of them.
             Box.Got("get display_status RX4_Office");
-        }
-
-        AudioVideoExtender Extender(string id, params AudioVideoExtenderPort[] ports)
-        {
-            var extender = new AudioVideoExtender(id);
-            extender.Ports.AddRange(ports);
-            foreach (var port in ports.OfType<AudioVideoExtenderComPort>())
-                port.IncomingData += (p, data) => Seen.Add(p.Id + " got " + data);
-            return extender;
-        }
-
-        public AudioVideoExtenderPort Port(string id)
-        {
-            return Driver.Extenders.SelectMany(e => e.Ports).First(p => p.Id == id);
         }
     }
 
@@ -106,9 +87,9 @@ namespace Tests
         [Fact]
         public void Text_goes_out_of_a_COM_port_as_escaped_bytes_and_serial_notices_come_in()
         {
-            _switcher.Driver.SendToPort(_switcher.Port("COMM_OUT#2"), "Hello");
+            _switcher.Driver.SendToPort(_switcher.Driver.Port("COMM_OUT#2"), "Hello");
             Assert.True(_switcher.Box.Got("send serial RX2_Bar \"\\x48\\x65\\x6C\\x6C\\x6F\""));
-            _switcher.Driver.SendToPort(_switcher.Port("COMM_IN#1"), "?");
+            _switcher.Driver.SendToPort(_switcher.Driver.Port("COMM_IN#1"), "?");
             Assert.True(_switcher.Box.Got("send serial TX1_Camera \"\\x3F\""));
 
             _switcher.Box.Send("notify serial 'RX2_Bar' OK>");
@@ -120,29 +101,21 @@ namespace Tests
         [Fact]
         public void CEC_text_goes_out_as_hex()
         {
-            _switcher.Driver.SendToPort(_switcher.Port("cecOutput2"), "AB");
+            _switcher.Driver.SendToPort(_switcher.Driver.Port("cecOutput2"), "AB");
             Assert.True(_switcher.Box.Got("send cec RX2_Bar 4142"));
         }
 
         [Fact]
         public void Support_attribute_runs_debug_commands_and_an_empty_value_is_ignored()
         {
-            TextWriter console = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
+            string output = Support.Console(() =>
             {
-                _switcher.Driver.SetUserAttribute("Support", "debug e");
-                _switcher.Driver.SetUserAttribute("Support", "");
-                _switcher.Driver.RouteVideoInput("input4", "output1");
-            }
-            finally
-            {
-                Console.SetOut(console);
-                Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "i" });
-            }
-            Assert.Contains("debug level: e", output.ToString());
-            Assert.DoesNotContain("RouteVideoInput", output.ToString());
+            _switcher.Driver.SetUserAttribute("Support", "debug e");
+            _switcher.Driver.SetUserAttribute("Support", "");
+            _switcher.Driver.RouteVideoInput("input4", "output1");
+            });
+            Assert.Contains("debug level: e", output);
+            Assert.DoesNotContain("RouteVideoInput", output);
         }
     }
 }

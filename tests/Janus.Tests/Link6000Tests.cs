@@ -138,25 +138,17 @@ namespace Tests
         [Fact]
         public void Debug_console_command_sets_what_is_printed()
         {
-            TextWriter console = Console.Out;
-            var output = new StringWriter();
-            Console.SetOut(output);
-            try
+            string output = Support.Console(() =>
             {
-                _link.Comms.ConsoleCommand("debug e");
-                Janus.Debug.Debug.DBG.w("hidden line");
-                _link.Comms.ConsoleCommand("debug w");
-                Janus.Debug.Debug.DBG.w("shown line");
-                _link.Comms.ConsoleCommand("debug");
-            }
-            finally
-            {
-                Console.SetOut(console);
-                Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "i" });
-            }
-            Assert.DoesNotContain("hidden line", output.ToString());
-            Assert.Contains("shown line", output.ToString());
-            Assert.EndsWith("debug level: w" + Environment.NewLine, output.ToString());
+            _link.Comms.ConsoleCommand("debug e");
+            Janus.Debug.Debug.DBG.w("hidden line");
+            _link.Comms.ConsoleCommand("debug w");
+            Janus.Debug.Debug.DBG.w("shown line");
+            _link.Comms.ConsoleCommand("debug");
+            });
+            Assert.DoesNotContain("hidden line", output);
+            Assert.Contains("shown line", output);
+            Assert.EndsWith("debug level: w" + Environment.NewLine, output);
         }
 
         [Fact]
