@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Net;
 using Crestron.RAD.DeviceTypes.AudioVideoSwitcher.Extender;
@@ -24,8 +23,6 @@ namespace Tests
         public Switcher5100()
         {
             Support.AddExtenders(Driver, Driver.SwitcherSize, Seen);
-            foreach (AudioVideoExtender extender in Driver.Extenders)
-                extender.StateChanged += e => Seen.Add(e.ApiIdentifier + " volume " + e.Volume + " muted " + e.Muted);
             Driver.ConnectedChanged += connected => Seen.Add("connected " + connected);
             Driver.UserAttributeChanged += (id, label, value) => Seen.Add(id + ": " + label + " " + value);
             Driver.Initialize(IPAddress.Loopback, Box.Start(0));
