@@ -63,6 +63,14 @@ namespace Tests
             return output.ToString();
         }
 
+        /// <summary>Puts the settings page into a driver folder on the processor, as the host does.</summary>
+        public static void InstallPage(string driverFolder)
+        {
+            string folder = Crestron.SimplSharp.StandInSettings.MapPath(driverFolder + "/webview");
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "webview", "index.html"), Path.Combine(folder, "index.html"), true);
+        }
+
         /// <summary>
         /// Gives a switcher driver its extenders as the host does from the driver's definition, and
         /// records what arrives on their COM ports and their volume and mute.

@@ -72,9 +72,7 @@ namespace Tests
             string link = "http://127.0.0.1:" + Environment.GetEnvironmentVariable("CRESTRON_WEB_PORT") + "/cws/liberty_arranger/webview";
             Assert.True(_switcher.Seen.Has("WebConfiguration: Click here to configure the integration with the Liberty. " + link));
 
-            string folder = Crestron.SimplSharp.StandInSettings.MapPath("/user/Data/UsedThirdPartyDrivers/AVSwitch_Liberty_IPEX5100_32x32_IP/webview");
-            Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "webview", "index.html"), Path.Combine(folder, "index.html"), true);
+            Support.InstallPage("/user/Data/UsedThirdPartyDrivers/AVSwitch_Liberty_IPEX5100_32x32_IP");
             using (var client = new System.Net.Http.HttpClient())
                 Assert.Contains("Output video settings", client.GetStringAsync(link).Result);
         }

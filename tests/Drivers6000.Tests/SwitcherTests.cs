@@ -64,9 +64,7 @@ namespace Tests
             Assert.True(_switcher.Seen.Has("WebConfiguration: To configure advanced functionality in your driver system, navigate to: " + link));
 
             // The host puts the driver's page into its folder on the processor.
-            string folder = Crestron.SimplSharp.StandInSettings.MapPath("/user/Data/UsedThirdPartyDrivers/AVSwitch_Liberty_IPEX6000_8x8_IP/webview");
-            Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "webview", "index.html"), Path.Combine(folder, "index.html"), true);
+            Support.InstallPage("/user/Data/UsedThirdPartyDrivers/AVSwitch_Liberty_IPEX6000_8x8_IP");
             using (var client = new System.Net.Http.HttpClient())
                 Assert.Contains("Output video settings", client.GetStringAsync(link).Result);
         }

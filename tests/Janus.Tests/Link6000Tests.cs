@@ -183,9 +183,7 @@ namespace Tests
             Assert.Equal(503, Support.Get(webview + "/index.html").status);
 
             _link.Comms.SetDriverPath("TestDriver");
-            string folder = Crestron.SimplSharp.StandInSettings.MapPath("/user/Data/UsedThirdPartyDrivers/TestDriver/webview");
-            Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(AppContext.BaseDirectory, "webview", "index.html"), Path.Combine(folder, "index.html"), true);
+            Support.InstallPage("/user/Data/UsedThirdPartyDrivers/TestDriver");
 
             Assert.Equal(308, Support.Get(webview).status);
             Assert.Contains("Output video settings", Support.Get(webview + "/index.html").body);

@@ -160,9 +160,7 @@ namespace Tests
             string webview = "/cws" + _link.Comms.CwsPath + "/webview";
             _link.Comms.SetDriverPath("/user/Data/UsedThirdPartyDrivers/SeriesDriver");
             Assert.Equal(404, Support.Get(webview + "/index.html").status);
-            string folder = Crestron.SimplSharp.StandInSettings.MapPath("/user/Data/UsedThirdPartyDrivers/SeriesDriver/webview");
-            System.IO.Directory.CreateDirectory(folder);
-            System.IO.File.Copy(System.IO.Path.Combine(System.AppContext.BaseDirectory, "webview", "index.html"), System.IO.Path.Combine(folder, "index.html"), true);
+            Support.InstallPage("/user/Data/UsedThirdPartyDrivers/SeriesDriver");
             Assert.Contains("Output video settings", Support.Get(webview + "/index.html").body);
             Assert.Equal(404, Support.Get(webview + "/..%2Fwebview%2Findex.html").status);
         }
