@@ -20,6 +20,8 @@ namespace Janus
 
             public Dictionary<string, string> HdmiMode {get;set;}
 
+            public Dictionary<int, string> Resolutions {get;set;}
+
             public VideoSettings(VideoFormat[] fastVideoFormats, VideoFormat[] syncScaleVideoFormats)
             {
               VideoMode = new Dictionary<string, string>();
@@ -30,6 +32,11 @@ namespace Janus
 
               FastVideoFormats = fastVideoFormats;
               SyncScaleVideoFormats = syncScaleVideoFormats;
+            }
+
+            public VideoSettings(Dictionary<int, string> resolutions)
+            {
+              Resolutions = resolutions;
             }
 
             public void AddVideoMode(string name, string mode)

@@ -17,6 +17,7 @@ using Janus.Debug;
 using Janus.Discovery;
 using Janus.Utils;
 using SimplPlusEvent = Janus.Crestron.Liberty.IPEX6000.SimplPlusEvent;
+using VideoSettings = Janus.Crestron.Liberty.IPEX6000.VideoSettings;
 
 namespace Janus.Crestron.Liberty.IPEX_Series
 {
@@ -406,7 +407,9 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 
         public string CwsPath { get { return Arranger.Instance().CwsPath; } }
 
-        public bool Connected { get { return Arranger.Instance().Connected.Value; } }
+        // This reads the shared Arranger's state, so all instances report the same value;
+        // a link that has not reported yet is not connected.
+        public bool Connected { get { return Arranger.Instance().Connected.GetValueOrDefault(); } }
 
         public delegate void IntAndStringDelegate(ushort int1, SimplSharpString str);
         public delegate void TwoIntParamDelegate(ushort int1, ushort value2);

@@ -20,6 +20,7 @@ using Janus.Utils;
 
 using Janus.Comms;
 using SimplPlusEvent = Janus.Crestron.Liberty.IPEX6000.SimplPlusEvent;
+using VideoSettings = Janus.Crestron.Liberty.IPEX6000.VideoSettings;
 
 using Newtonsoft.Json;
 

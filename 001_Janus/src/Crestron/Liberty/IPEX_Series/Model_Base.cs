@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using VideoSettings = Janus.Crestron.Liberty.IPEX6000.VideoSettings;
 
 namespace Janus.Crestron.Liberty.IPEX_Series
 {

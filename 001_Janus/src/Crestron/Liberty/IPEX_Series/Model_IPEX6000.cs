@@ -2,6 +2,7 @@ using System;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using System.Collections.Generic;
+using VideoSettings = Janus.Crestron.Liberty.IPEX6000.VideoSettings;
  
 namespace Janus.Crestron.Liberty.IPEX_Series
 {
@@ -76,9 +77,8 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 
         public override VideoSettings GetVideoSettings()
         {
-            // Sync-scale formats are passed first and fast formats second, so the constructor's
-            // argument order matters.
-            VideoSettings settings = new VideoSettings(SYNC_SCALE_VIDEO_FORMATS, FAST_VIDEO_FORMATS);
+            // The shared VideoSettings takes fast formats first, in the older link's format type.
+            VideoSettings settings = new VideoSettings(ToSettingsFormats(FAST_VIDEO_FORMATS), ToSettingsFormats(SYNC_SCALE_VIDEO_FORMATS));
 
             settings.AddVideoMode("Fast", "fast");
             settings.AddVideoMode("Sync Scale", "sync_scale");
@@ -94,6 +94,11 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             settings.AddHdmiMode("Multi Channel", "hdmi");
 
             return settings;
+        }
+
+        private static IPEX6000.VideoFormat[] ToSettingsFormats(VideoFormat[] formats)
+        {
+            return Array.ConvertAll(formats, f => new IPEX6000.VideoFormat() { X = f.X, Y = f.Y, FPS = f.FPS, LABEL = f.LABEL });
         }
         public override void GetStatusCmd (string name, out string cmd)
         {
