@@ -75,6 +75,8 @@ namespace Janus
                   }
                   case "set_video_settings":
                   {
+                    try
+                    {
                       DBG.d(context.Request.Url.Query);
                       QueryString queryParam = new QueryString(context.Request.Url.Query.Replace("?",""));
 
@@ -107,6 +109,13 @@ namespace Janus
                       context.Response.ContentType = "application/json";
                       string settingsJson = JsonConvert.SerializeObject(_arranger._matrixSettings);
                       context.Response.Write(settingsJson, true);
+                    }
+                    catch (Exception)
+                    {
+                      // A value that is not a number, or not one of the offered choices, is refused.
+                      context.Response.StatusCode = 400;
+                      context.Response.Write("Invalid Parameter", true);
+                    }
 
                       break;
                   }

@@ -114,7 +114,7 @@ namespace Janus
                 else if (requestPath.EndsWith(".ttf") || requestPath.EndsWith(".woff") || requestPath.EndsWith(".woff2") || requestPath.EndsWith(".otf"))
                 {
                   context.Response.StatusCode = 200;
-                  context.Response.Headers.Add("Content-Type","text/html");
+                  context.Response.Headers.Add("Content-Type","font/" + requestPath.Substring(requestPath.LastIndexOf('.') + 1));
                   context.Response.WriteFile(fileDirectory, true);
                 }
                 else

@@ -119,12 +119,14 @@ namespace Crestron.SimplSharp.CrestronSockets
             }
         }
 
+        /// <summary>An accepted send is queued: it answers pending, and the callback reports the bytes sent.</summary>
         public SocketErrorCodes SendDataAsync(byte[] data, int length, TCPClientSendCallback callback)
         {
             SocketErrorCodes result = SendData(data, length);
-            if (result == SocketErrorCodes.SOCKET_OK)
-                Task.Run(() => callback(this, length));
-            return result;
+            if (result != SocketErrorCodes.SOCKET_OK)
+                return result;
+            Task.Run(() => callback(this, length));
+            return SocketErrorCodes.SOCKET_OPERATION_PENDING;
         }
 
         public SocketErrorCodes ReceiveDataAsync(TCPClientReceiveCallback callback)
@@ -207,12 +209,14 @@ namespace Crestron.SimplSharp.CrestronSockets
             return SocketErrorCodes.SOCKET_OK;
         }
 
+        /// <summary>An accepted send is queued: it answers pending, and the callback reports the bytes sent.</summary>
         public SocketErrorCodes SendDataAsync(byte[] data, int length, UDPServerSendCallback callback)
         {
             SocketErrorCodes result = SendData(data, length);
-            if (result == SocketErrorCodes.SOCKET_OK)
-                Task.Run(() => callback(this, length));
-            return result;
+            if (result != SocketErrorCodes.SOCKET_OK)
+                return result;
+            Task.Run(() => callback(this, length));
+            return SocketErrorCodes.SOCKET_OPERATION_PENDING;
         }
 
         public SocketErrorCodes ReceiveDataAsync(UDPServerReceiveCallback callback)

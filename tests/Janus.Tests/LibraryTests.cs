@@ -48,6 +48,38 @@ namespace Tests
         }
 
         [Fact]
+        public void Asynchronous_sends_report_the_bytes_sent_once()
+        {
+            var sent = new List<int>();
+            using (var peer = new LinePeer())
+            {
+                var tcp = new TCPSocketClient();
+                tcp.DataTX += (s, n) => sent.Add(n);
+                tcp.Initialise("127.0.0.1", peer.Port, 100);
+                tcp.Connect();
+                peer.Accept();
+                Assert.True(Support.WaitFor(() => tcp.IsConnected));
+                tcp.SendDataASync(Encoding.ASCII.GetBytes("ping\r"));
+                Assert.Equal("ping", peer.ReadLine());
+                Assert.True(Support.WaitFor(() => sent.Contains(5)));
+                tcp.Dispose();
+            }
+            using (var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                var udp = new UDP();
+                udp.DataTX += (s, n) => sent.Add(n);
+                udp.ConnectTo("127.0.0.1", ((IPEndPoint)listener.Client.LocalEndPoint).Port);
+                udp.SendDataASync(Encoding.ASCII.GetBytes("pong"));
+                IPEndPoint from = null;
+                Assert.Equal("pong", Encoding.ASCII.GetString(listener.Receive(ref from)));
+                Assert.True(Support.WaitFor(() => sent.Contains(4)));
+                udp.Dispose();
+            }
+            // An accepted send is reported by its callback alone, not first as a failure.
+            Assert.Equal(new[] { 5, 4 }, sent);
+        }
+
+        [Fact]
         public void Debug_lines_are_copied_to_the_UDP_listener_the_web_route_names()
         {
             var arranger = new Janus.Crestron.Liberty.IPEX6000.Arranger();

@@ -9,7 +9,7 @@ namespace Tests
     /// <summary>The IPEX6000 facade as a SIMPL+ program uses it, linked to a box with the older firmware.</summary>
     public class Facade6000
     {
-        public readonly ControllerBox Box = new ControllerBox(ControllerBox.DEFAULT_DEVICES, new[] { "TX4_Desk", "RX4_Office" }, true);
+        public readonly ControllerBox Box = new ControllerBox(ControllerBox.DEFAULT_DEVICES + ",RX5_Hall=00:1E:C0:00:01:05", new[] { "TX4_Desk", "RX4_Office" }, true);
         public readonly ArrangerComms Comms = new ArrangerComms();
         public readonly Recorder Seen = new Recorder();
 
@@ -26,7 +26,7 @@ namespace Tests
             Comms.SwitchFeedbackDelegate = (output, input, type) => Seen.Add("switch " + output + " " + input + " " + type);
             Comms.ReceiveSerialData += (o, e) => Seen.Add("serial " + e.Direction + " " + e.Id + " " + e.Data);
             Comms.CreateTCPConnection("127.0.0.1", (ushort)Box.Start(0));
-            Seen.WaitFor("config Configuration Correct! TX Count : 4, RX Count : 4");
+            Seen.WaitFor("config Configuration Correct! TX Count : 4, RX Count : 5");
         }
     }
 
@@ -56,6 +56,9 @@ namespace Tests
             Assert.True(_link.Seen.Has("input detect 1 1"));
             Assert.True(_link.Seen.Has("output detect 4 1"));
             Assert.True(_link.Box.Got("get status RX2_Bar video 0"));
+            // An output numbered above every input also gets the default video setting.
+            _link.Comms.SingleSwitch(5, 1, 3);
+            Assert.True(_link.Box.Got("join fast TX1_Camera RX5_Hall size 1280 720 50"));
 
             _link.Box.Send("notify network 'TX3_Player' false");
             _link.Box.Send("notify display 'RX3_Lobby' false");
@@ -168,9 +171,9 @@ namespace Tests
             Assert.Equal("UHD 2160p", output["Format"]["LABEL"]);
             Assert.Equal("hdmi", output["HdmiMode"]);
 
-            // A wrong or missing value still gets an answer, and later requests are served.
-            Assert.Equal(500, Support.Get(api + "set_video_settings?id=4&videomode=fast&format=x").status);
-            Assert.Equal(500, Support.Get(api + "set_video_settings?id=4&videomode=sync").status);
+            // A wrong or missing value is refused, and later requests are served.
+            Assert.Equal(400, Support.Get(api + "set_video_settings?id=4&videomode=fast&format=x").status);
+            Assert.Equal(400, Support.Get(api + "set_video_settings?id=4&videomode=sync").status);
             Assert.Equal(404, Support.Get(api + "unknown").status);
             Assert.Equal("sync", JObject.Parse(Support.Get(api + "rx_settings").body)["4"]["VideoMode"]);
         }

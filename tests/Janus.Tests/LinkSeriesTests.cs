@@ -57,6 +57,16 @@ namespace Tests
             // Routes are read from the box's matrix, one poll at a time.
             Assert.True(_link.Seen.WaitFor("switch 1 0 1"));
             Assert.True(_link.Seen.WaitFor("switch 4 0 3", 12000));
+
+            // A box with no outputs answers an empty matrix, which is taken as an answer.
+            var box = new ControllerBox("TX1_Camera=00:1E:C0:00:00:01", new string[0], false);
+            var arranger = new Arranger();
+            arranger.SetModel(Arranger.ModelID.IPEX5100);
+            arranger.CreateTCPConnection("127.0.0.1", (ushort)box.Start(0));
+            Assert.True(box.Got("get matrix video", 12000));
+            lock (box.Received)
+                Assert.Single(box.Received, line => line == "get matrix audio");
+            arranger.Dispose();
         }
 
         [Fact]
@@ -131,8 +141,14 @@ namespace Tests
                                             "send cec RX4_Office 36", "preset load night", "get video_mute RX4_Office" })
                 Assert.True(_link.Box.Got(line), line);
 
-            _link.Box.Send("notify serial 'TX4_Desk' done");
-            Assert.True(_link.Seen.WaitFor("serial IN 4 done"));
+            // Of two lines read at once, only the notice goes to a notice handler.
+            string log = Support.Console(() =>
+            {
+                Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "d" });
+                _link.Box.Send("ready\rnotify serial 'TX4_Desk' done");
+                Assert.True(_link.Seen.WaitFor("serial IN 4 done"));
+            });
+            Assert.DoesNotContain("() ready", log);
         }
 
         [Fact]
@@ -154,7 +170,7 @@ namespace Tests
             Assert.Equal("size 2160p60", video["Resolutions"]["3"]);
             Assert.Equal(JTokenType.Null, video["VideoMode"].Type);
             Assert.Equal(200, Support.Get(api + "set_video_settings?id=4&resolution=8").status);
-            Assert.Equal(200, Support.Get(api + "set_video_settings?id=4&resolution=x").status);
+            Assert.Equal(400, Support.Get(api + "set_video_settings?id=4&resolution=x").status);
             Assert.Equal("size 720p60", JObject.Parse(Support.Get(api + "rx_settings").body)["4"]["Resolution"]);
 
             string webview = "/cws" + _link.Comms.CwsPath + "/webview";
@@ -168,14 +184,16 @@ namespace Tests
         [Fact]
         public void IPEX6000_model_words_its_commands_and_reads_both_device_lists()
         {
-            var box = new ControllerBox(ControllerBox.DEFAULT_DEVICES, new[] { "TX4_Desk", "RX4_Office" }, true);
+            var box = new ControllerBox(ControllerBox.DEFAULT_DEVICES + ",RX5_Hall=00:1E:C0:00:01:05", new[] { "TX4_Desk", "RX4_Office" }, true);
             var seen = new Recorder();
             var arranger = new Arranger();
             arranger.ConfigurationStatus += (s, e) => seen.Add(e.Strings[0]);
             arranger.SetModel(Arranger.ModelID.IPEX6000);
             arranger.CreateTCPConnection("127.0.0.1", (ushort)box.Start(0));
-            Assert.True(seen.WaitFor("Configuration Correct! TX Count : 4, RX Count : 4"));
+            Assert.True(seen.WaitFor("Configuration Correct! TX Count : 4, RX Count : 5"));
             Assert.True(box.Got("get status TX1_Camera video 0"));
+            arranger.SingleSwitch(5, 1, 3);
+            Assert.True(box.Got("join fast TX1_Camera RX5_Hall size 1280 720 50"));
 
             arranger.SetFastConfig(3, 2, 2);
             arranger.SingleSwitch(2, 1, 3);

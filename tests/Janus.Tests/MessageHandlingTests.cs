@@ -28,8 +28,10 @@ namespace Tests
                 Assert.Equal("CONNECTED", states.Last());
 
                 // The reply is matched by the command's pattern and handed to its handler.
-                peer.Send("get devices success [\"TX1_Cam-001122334455\",\"RX1_Wall-001122334466\"]");
+                // A notice that arrives right behind the reply is handled too.
+                peer.Send("get devices success [\"TX1_Cam-001122334455\",\"RX1_Wall-001122334466\"]\rnotify serial 'RX1_Wall' early");
                 Assert.True(Support.WaitFor(() => configuration.Contains("Configuration Correct! TX Count : 1, RX Count : 1")));
+                Assert.True(Support.WaitFor(() => serial.Contains("OUT 1 early")));
 
                 // One command at a time: unanswered, it is sent again after 2000 ms, then dropped.
                 Assert.Equal("get status TX1_Cam video 0", peer.ReadLine());

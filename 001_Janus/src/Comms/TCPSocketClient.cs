@@ -118,14 +118,15 @@ namespace Janus.Comms {
         }
 
         /// <summary>
-        /// Unlike the UDP version, SOCKET_OPERATION_PENDING is treated as a failure here and
-        /// reports TX of 0.
+        /// Both OK and OPERATION_PENDING count as accepted; TX is then raised by
+        /// _onCrestronSocketSend with the real byte count.
         /// </summary>
         public override void SendDataASync(byte[] theData) {
             bool completed = true;
             DBG.d("Attempting asynchronous send of " + theData.Length + " bytes");
             var ret = _client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
-            if (ret != SocketErrorCodes.SOCKET_OK) {
+            if (ret != SocketErrorCodes.SOCKET_OK &&
+                ret != SocketErrorCodes.SOCKET_OPERATION_PENDING) {
                 completed = false;
             }
             if (!completed) {

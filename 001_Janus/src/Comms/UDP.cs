@@ -80,8 +80,9 @@ namespace Janus.Comms
         {
             DBG.d("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
 
-            // Each call makes a new UDPServer without disposing the earlier one, so a caller
-            // reconnecting should Disconnect or Dispose first.
+            // A UDPServer from an earlier call is released before the new one is made.
+            if (_client != null)
+                _client.Dispose();
             _client = new UDPServer(host, port, bufferSize);
             _client.EnableUDPServer();
             // Receive is armed once here and re-armed after each packet in
@@ -152,9 +153,10 @@ namespace Janus.Comms
 
             DBG.d("Attempting asynchronous send of " + theData.Length + " bytes");
             var error = _client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
-            // SEND_BUSY is not counted as a failure here, so no 0-byte TX event is raised for it.
+            // OK and OPERATION_PENDING count as accepted; any other code, SEND_BUSY included, is a
+            // failed send and raises a 0-byte TX event.
             if ((error != SocketErrorCodes.SOCKET_OK) &&
-                (error != SocketErrorCodes.SOCKET_ERROR_SEND_BUSY))
+                (error != SocketErrorCodes.SOCKET_OPERATION_PENDING))
             {
                 success = false;
                 DBG.w("Asynchronous send failed " + error);

@@ -43,11 +43,13 @@ namespace Janus.Comms {
         #endregion
         #region "Interface Implementation"
         /// <summary>
-        /// Each call creates a new UDPServer without releasing any previous one, and CONNECTED is
+        /// Each call releases any previous UDPServer and creates a new one, and CONNECTED is
         /// raised straight away because UDP has no handshake to wait for.
         /// </summary>
         public override void ConnectTo(string host, int port, int bufferSize) {
             DBG.d("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
+            if (_client != null)
+                _client.Dispose();
             _client = new UDPServer(host, port, bufferSize);
             _client.EnableUDPServer();
             // The receive callback rearms itself after each datagram, so this single call starts a

@@ -15,7 +15,7 @@ namespace Janus.Debug
 
 		public override string ToString()
 		{
-			return string.Format("{0}: {1})", this.Ts, this.Ex);
+			return string.Format("{0}: {1}", this.Ts, this.Ex);
 		}
 
 	}

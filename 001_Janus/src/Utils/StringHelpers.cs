@@ -62,8 +62,8 @@ namespace Janus.Utils
                 }
             }
 
-            // remove any duplicates if the list has more than 2 items.
-            if (result.Count > 2)
+            // remove any duplicates if the list has more than 1 item.
+            if (result.Count > 1)
             {
                 result = result.Distinct().ToList();
             }

@@ -99,11 +99,21 @@ namespace Janus.Xml
 
         public List<Element> GetElementList(string name)
         {
+            if (this.IsNull())
+            {
+                return new List<Element>();
+            }
+
             return _element.Elements(name).Select(xElement => new Element(xElement)).ToList();
         }
 
         public List<Element> GetElementList()
         {
+            if (this.IsNull())
+            {
+                return new List<Element>();
+            }
+
             return _element.Elements().Select(xElement => new Element(xElement)).ToList();
         }
 
@@ -274,8 +284,8 @@ namespace Janus.Xml
         {
            if(!IsNull())
             {
-                XAttribute att = new XAttribute(key, value);
-                _element.Add(att);
+                // An attribute that is already there gets the new value.
+                _element.SetAttributeValue(key, value);
             }
         }
 

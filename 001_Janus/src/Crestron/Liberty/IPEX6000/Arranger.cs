@@ -78,6 +78,11 @@ namespace Janus.Crestron.Liberty.IPEX6000
             if (!_disposed)
             {
                 _disposed = true;
+                if (_msgHandler != null)
+                {
+                    _msgHandler.CloseComms();
+                    _msgHandler.Dispose();
+                }
             }
         }
 
@@ -211,6 +216,13 @@ namespace Janus.Crestron.Liberty.IPEX6000
             }
 
             DBG.i("CreateTCPConnection,  " + Ip_Address + " port = " + Port);
+
+            // A link from an earlier call is closed before the new one is made.
+            if (_msgHandler != null)
+            {
+                _msgHandler.CloseComms();
+                _msgHandler.Dispose();
+            }
 
             var tcpClient = new TCPSocketClient();
             tcpClient.Initialise(Ip_Address, Port, _ipBufferSize);
@@ -358,6 +370,12 @@ namespace Janus.Crestron.Liberty.IPEX6000
                         _getStatus(alias);
                         _getDisplayStatus(alias);
 
+                        // Settings are kept per output, so each output without any gets the default.
+                        if (!_matrixSettings.ContainsKey(UInt16.Parse(rxDevice)))
+                        {
+                            SetFastConfig(1, 1, UInt16.Parse(rxDevice));
+                        }
+
                         if (OutputAdded != null)
                         {
                             OutputAdded(this, new SimplPlusEvent(new List<string> { rxName },
@@ -381,11 +399,6 @@ namespace Janus.Crestron.Liberty.IPEX6000
                         _txDevices[txDeviceInt] = new TxDevice(alias, txName, mac);
                         _getStatus(alias);
                         _getVideoStatus(alias);
-
-                        if (!_matrixSettings.ContainsKey(txDeviceInt))
-                        {
-                            SetFastConfig(1, 1, txDeviceInt);
-                        }
 
                         if (InputAdded != null)
                         {

@@ -100,7 +100,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
         public ArrangerComms()
         {
             // Every instance subscribes to the one shared Arranger, so each instance created adds
-            // another set of handlers. All instances receive the same feedback.
+            // another set of handlers until it is disposed. All instances receive the same feedback.
             Arranger.Instance().ConfigurationStatus += ArrangerComms_ConfigurationStatus;
             Arranger.Instance().ConnectionStatus += ArrangerComms_ConnectionStatus;
             Arranger.Instance().InputAdded += ArrangerComms_InputAdded;
@@ -367,10 +367,21 @@ namespace Janus.Crestron.Liberty.IPEX6000
         /// <param name="disposing"></param>
         protected virtual void Dispose(bool disposing)
         {
-            // After the first call, later calls do nothing.
+            // After the first call, later calls do nothing. The handlers leave the shared Arranger,
+            // which lives on.
             if (!_disposed)
             {
                 _disposed = true;
+                Arranger.Instance().ConfigurationStatus -= ArrangerComms_ConfigurationStatus;
+                Arranger.Instance().ConnectionStatus -= ArrangerComms_ConnectionStatus;
+                Arranger.Instance().InputAdded -= ArrangerComms_InputAdded;
+                Arranger.Instance().OutputAdded -= ArrangerComms_OutputAdded;
+                Arranger.Instance().SwitchFeedback -= ArrangerComms_SwitchFeedback;
+                Arranger.Instance().InputHotplug -= ArrangerComms_InputHotplug;
+                Arranger.Instance().OutputHotplug -= ArrangerComms_OutputHotplug;
+                Arranger.Instance().InputOnlineState -= ArrangerComms_InputOnlineState;
+                Arranger.Instance().OutputOnlineState -= ArrangerComms_OutputOnlineState;
+                Arranger.Instance().SerialDataFeedback -= ArrangerComms_SerialDataFeedback;
             }
         }
 

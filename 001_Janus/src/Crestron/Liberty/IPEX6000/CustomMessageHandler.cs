@@ -129,12 +129,12 @@ namespace Janus.Crestron.Liberty.IPEX6000
                 //process data based on expected response for command that was sent
 
                 string errPattern = "ERROR[^\r]*\r";
-                // An error reply completes the command with no handler called, and the whole
-                // buffer is discarded.
+                // An error reply completes the command with no handler called; data after it
+                // stays in the buffer.
                 Match err = Regex.Match(inputBuffer, errPattern, RegexOptions.Singleline);
                 if (err.Success) //Check for error
                 {
-                    inputBuffer = "";
+                    inputBuffer = inputBuffer.Substring(err.Index + err.Length);
                     matchFound = true;
                     NetworkResponseReceived();
                 }
@@ -152,9 +152,8 @@ namespace Janus.Crestron.Liberty.IPEX6000
                             Console.WriteLine(inBuf.Value);
                             matchFound = true;
                             entry.Value.Invoke(inBuf.Groups[1].Value); //pass the first captured group to the handler
-                            // The whole buffer is cleared after a match, so any bytes after the
-                            // reply are lost.
-                            inputBuffer = ""; //clear our buffer
+                            // The reply is removed; any bytes after it stay for the next pass.
+                            inputBuffer = inputBuffer.Substring(inBuf.Index + inBuf.Length); //remove the reply from our buffer
                             NetworkResponseReceived();
                             break;
                         }
@@ -194,12 +193,11 @@ namespace Janus.Crestron.Liberty.IPEX6000
         {
             DBG.i("onDisconnected()");
 
-            // State is reset before the check below, so the reconnect delay depends on the value
-            // SetConnectState(0) leaves.
-            SetConnectState(0);
             keepDisconnected = false;
-            // A state above one reconnects at once; otherwise it waits 5000 ms.
+            // A state above one reconnects at once; otherwise it waits 5000 ms. The state is
+            // read before it is reset.
             reconnectTime = (ConnectState > 1) ? 0 : 5000;
+            SetConnectState(0);
         }
 
         /// <summary>

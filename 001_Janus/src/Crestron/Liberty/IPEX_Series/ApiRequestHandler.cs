@@ -73,52 +73,63 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 							}
 						case "set_video_settings":
 						{
-							//?id=25&videomode=fast&format=4&aspect=2
-							DBG.d(context.Request.Url.Query);
-							var query = new global::Crestron.SimplSharp.Net.Http.QueryString(context.Request.Url.Query.Replace("?", ""));
-							DBG.i(context.Request.Url.Query.Replace("?", ""));
-							ushort id = Convert.ToUInt16(query["id"]);
-							if (query["videomode"] == "fast")
+							try
 							{
-								ushort format = Convert.ToUInt16(query["format"]);
-								ushort aspect = Convert.ToUInt16(query["aspect"]);
-								_arranger.SetFastConfig(aspect, format, id);
-							}
-							else if (query["videomode"] == "sync_scale")
-							{
-								ushort format = Convert.ToUInt16(query["format"]);
-								_arranger.SetSyncScaleConfig(format, id);
-							}
-							else if (query["videomode"] == "sync")
-							{
-								_arranger.SetSyncConfig(id);
-							}
-							else if (query["resolution"] != null)
-							{
-								try
+								//?id=25&videomode=fast&format=4&aspect=2
+								DBG.d(context.Request.Url.Query);
+								var query = new global::Crestron.SimplSharp.Net.Http.QueryString(context.Request.Url.Query.Replace("?", ""));
+								DBG.i(context.Request.Url.Query.Replace("?", ""));
+								ushort id = Convert.ToUInt16(query["id"]);
+								if (query["videomode"] == "fast")
 								{
-									ushort resID = Convert.ToUInt16(query["resolution"]);
-									_arranger.SetResolutionConfig(resID, id);
-
+									ushort format = Convert.ToUInt16(query["format"]);
+									ushort aspect = Convert.ToUInt16(query["aspect"]);
+									_arranger.SetFastConfig(aspect, format, id);
 								}
-								catch (Exception e)
+								else if (query["videomode"] == "sync_scale")
 								{
-									DBG.e(string.Format("Set Resoltion Error : {0}", e.ToString()));
+									ushort format = Convert.ToUInt16(query["format"]);
+									_arranger.SetSyncScaleConfig(format, id);
 								}
-							}
+								else if (query["videomode"] == "sync")
+								{
+									_arranger.SetSyncConfig(id);
+								}
+								else if (query["resolution"] != null)
+								{
+									try
+									{
+										ushort resID = Convert.ToUInt16(query["resolution"]);
+										_arranger.SetResolutionConfig(resID, id);
 
-							if (query["hdmimode"] != null)
-							{
-								ushort hdmimode = Convert.ToUInt16(query["hdmimode"]);
-								_arranger.SetHdmiConfig(hdmimode, id);
-							}
+									}
+									catch (Exception e)
+									{
+										DBG.e(string.Format("Set Resoltion Error : {0}", e.ToString()));
+										throw;
+									}
+								}
+
+								if (query["hdmimode"] != null)
+								{
+									ushort hdmimode = Convert.ToUInt16(query["hdmimode"]);
+									_arranger.SetHdmiConfig(hdmimode, id);
+								}
 							
 
-							context.Response.StatusCode = 200;
-							context.Response.ContentType = "application/json";
-							string jsonSettings = JsonConvert.SerializeObject(_arranger._matrixSettings);
-							context.Response.Write(jsonSettings, true);
-							return;
+								context.Response.StatusCode = 200;
+								context.Response.ContentType = "application/json";
+								string jsonSettings = JsonConvert.SerializeObject(_arranger._matrixSettings);
+								context.Response.Write(jsonSettings, true);
+								return;
+							}
+							catch (Exception)
+							{
+								// A value that is not a number, or not one of the offered choices, is refused.
+								context.Response.StatusCode = 400;
+								context.Response.Write("Invalid Parameter", true);
+								return;
+							}
 						}
 						default:
 							context.Response.StatusCode = 404;

@@ -343,11 +343,11 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                         return;
                     }
 
-                    // Font files are sent with the text/html type.
+                    // Font files are sent with the font type of their extension, e.g. font/woff2.
                     if (path.EndsWith(".ttf") || path.EndsWith(".woff") || path.EndsWith(".woff2") || path.EndsWith(".otf"))
                     {
                         context.Response.StatusCode = 200;
-                        context.Response.Headers.Add("Content-Type", "text/html");
+                        context.Response.Headers.Add("Content-Type", "font/" + path.Substring(path.LastIndexOf('.') + 1));
                         context.Response.WriteFile(fileDirectory, true);
                         return;
                     }
@@ -431,7 +431,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
         public StringDelegate ConfigurationStateDelegate { get; set; }
 
         /// <summary>
-        /// Each instance subscribes to the shared singleton and never unsubscribes, so several
+        /// Each instance subscribes to the shared singleton until it is disposed, so several
         /// instances all receive every event.
         /// </summary>
         public ArrangerComms()
@@ -749,8 +749,8 @@ namespace Janus.Crestron.Liberty.IPEX_Series
         }
 
         /// <summary>
-        /// The shared Arranger is disposed, which closes its link; the event subscriptions stay in
-        /// place.
+        /// The shared Arranger is disposed, which closes its link, and this instance's handlers
+        /// leave it.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -759,6 +759,18 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                 // Note disposing has been done
                 _disposed = true;
                 Arranger.Instance().Dispose();
+                Arranger.Instance().ConfigurationStatus -= ArrangerComms_ConfigurationStatus;
+                Arranger.Instance().ConnectionStatus -= ArrangerComms_ConnectionStatus;
+                Arranger.Instance().InputAdded -= ArrangerComms_InputAdded;
+                Arranger.Instance().OutputAdded -= ArrangerComms_OutputAdded;
+                Arranger.Instance().SwitchFeedback -= ArrangerComms_SwitchFeedback;
+                Arranger.Instance().InputHotplug -= ArrangerComms_InputHotplug;
+                Arranger.Instance().OutputHotplug -= ArrangerComms_OutputHotplug;
+                Arranger.Instance().InputOnlineState -= ArrangerComms_InputOnlineState;
+                Arranger.Instance().OutputOnlineState -= ArrangerComms_OutputOnlineState;
+                Arranger.Instance().SerialDataFeedback -= ArrangerComms_SerialDataFeedback;
+                Arranger.Instance().OutputVolumeChanged -= ArrangerComms_OutputVolumeChanged;
+                Arranger.Instance().MuteFeedback -= ArrangerComms_MuteFeedback;
             }
         }
 

@@ -124,7 +124,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                     }
 
                     // check for Notify: get all
-                    var notifyMatch = Regex.Match(inputBuffer, @"notify (\w+)", RegexOptions.Singleline);
+                    var notifyMatch = Regex.Match(data, @"notify (\w+)", RegexOptions.Singleline);
                     if (notifyMatch.Success)
                     {
                         var notifyType = notifyMatch.Groups[1].Value;
@@ -170,11 +170,10 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 
             // check for error first
             bool found = false;
-            // Any ERROR line completes the pending command and discards the whole buffer,
-            // including data after it.
+            // Any ERROR line completes the pending command; data after it stays in the buffer.
             var errorMatch = Regex.Match (inputBuffer, "ERROR[^\\r]*\\r", RegexOptions.Singleline);
             if (errorMatch.Success) {
-                inputBuffer = "";
+                inputBuffer = inputBuffer.Substring(errorMatch.Index + errorMatch.Length);
                 found = true;
                 NetworkResponseReceived ();
             }
@@ -199,9 +198,8 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                             kvp.Value.Invoke(m.Groups[1].Value);
                         }
 
-                        // The whole buffer is dropped after a match, not just the part that
-                        // matched.
-                        inputBuffer = "";
+                        // The reply is removed; data after it stays in the buffer.
+                        inputBuffer = inputBuffer.Substring(m.Index + m.Length);
                         NetworkResponseReceived();
 
                         break;
@@ -231,12 +229,12 @@ namespace Janus.Crestron.Liberty.IPEX_Series
         protected override void OnDisconnected(out bool keepDisconnected, out int reconnectTime)
         {
             DBG.i("onDisconnected()");
-            this.SetConnectState(0);
 
             keepDisconnected = false;
-            // ConnectState was set to 0 just above, so this always gives a CMD_TIMEOUT (5000 ms)
-            // reconnect delay.
+            // A link that was up or awaiting its banner reconnects at once; otherwise it waits
+            // CMD_TIMEOUT (5000 ms).
             reconnectTime = ConnectState > 1 ? 0 : CMD_TIMEOUT;
+            this.SetConnectState(0);
         }
 
         /// <summary>

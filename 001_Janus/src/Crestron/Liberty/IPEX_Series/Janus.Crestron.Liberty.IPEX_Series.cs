@@ -358,6 +358,17 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             }
             DBG.i("CreateTCPConnection,  " + Ip_Address + " port = " + Port);
 
+            // A link from an earlier call is closed before the new one is made.
+            if (_msgHandler != null)
+            {
+                _msgHandler.CloseComms();
+                _msgHandler.Dispose();
+            }
+            if (comms != null)
+            {
+                comms.Dispose();
+            }
+
             comms = new TCPSocketClient();
 
             comms.Initialise(Ip_Address, Port, _ipBufferSize);           
@@ -540,7 +551,8 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             var tmp = data.Replace("get matrix success ", "");
             DBG.v("handleGetStatusUSB_EXT: " + data);
             var matrix = tmp.Trim(new char[] { '{', '}' });
-            var pairs = matrix.Split(',');
+            // An empty matrix ("{}") gives no pairs.
+            var pairs = matrix.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var pair in pairs)
             {
                 Console.WriteLine("pair: " + pair);
@@ -568,7 +580,8 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             var tmp = data.Replace("get matrix success ", "");
             DBG.v("handleGetStatus: " + data);
             var matrix = tmp.Trim(new char[] { '{', '}' });
-            var pairs = matrix.Split(',');
+            // An empty matrix ("{}") gives no pairs.
+            var pairs = matrix.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var pair in pairs)
             {
                 Console.WriteLine("pair: " + pair);
@@ -727,10 +740,6 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                 _txDevices[index] = dev;
                 _getStatus(dev.DeviceAlias);
                 _getVideoStatus(dev.DeviceAlias);
-                if (!_matrixSettings.ContainsKey(index))
-                {
-                    SetFastConfig(1, 1, index);
-                }
                 if (InputAdded != null)
                 {
                     InputAdded(this,
@@ -756,6 +765,11 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                 _rxDevices[index] = dev;
                 _getStatus(dev.DeviceAlias);
                 _getDisplayStatus(dev.DeviceAlias);
+                // Settings are kept per output, so each output without any gets the default.
+                if (!_matrixSettings.ContainsKey(index))
+                {
+                    SetFastConfig(1, 1, index);
+                }
                 dev.Parent = this;
                 if (OutputAdded != null)
                 {

@@ -94,7 +94,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 
 		public virtual void GetAudioOutCmd(string name, out string cmd)
 		{
-			cmd = string.Format("get video_status {0}\r", name);
+			cmd = string.Format("get audio_out {0}\r", name);
 		}
 
 		public virtual void GetAudioSourceCmd(string device, string audioSource, out string cmd)

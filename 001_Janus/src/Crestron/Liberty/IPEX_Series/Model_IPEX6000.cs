@@ -286,18 +286,23 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             txDevices = new Dictionary<UInt16, TxDevice>();
             rxDevices = new Dictionary<UInt16, RxDevice>();
 
+            Dictionary<string, string> deviceMacEntries = null;
             try
             {
                 // Try the new JSON firmware style first
-                Dictionary<string, string> deviceMacEntries = JsonConvert.DeserializeObject<Dictionary<string, string>>(data);
+                deviceMacEntries = JsonConvert.DeserializeObject<Dictionary<string, string>>(data);
                 // The input is parsed a second time inside ProcessDeviceListJson. The parse just
-                // above only decides which format is in use. Any exception thrown inside the
-                // helper, such as a number too large for UInt16, also drops into the legacy scan
-                // below.
+                // above only decides which format is in use. An exception thrown inside the
+                // helper, such as a number too large for UInt16, is reported as a failure.
                 exception = ProcessDeviceListJson(data, configurationFeedback, out txDevices, out rxDevices);
 
             } catch
             {                
+                if (deviceMacEntries != null)
+                {
+                    return true;
+                }
+
 
                 // Reached only when the whole input is not a string-to-string JSON object; any
                 // JSON failure, including a duplicate key, lands here. Each quoted token is
