@@ -45,7 +45,7 @@ namespace Tests
                 peer.Send("ERROR busy");
                 Assert.Equal("get status RX1_Wall video 0", peer.ReadLine());
 
-                // The far end closes: the link reports it and opens again after 5000 ms.
+                // The far end closes: the link reports it and opens again.
                 peer.Drop();
                 Assert.True(Support.WaitFor(() => states.Last() == "DISCONNECTED"));
                 peer.Accept(8000);
