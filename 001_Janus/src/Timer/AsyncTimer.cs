@@ -2,17 +2,13 @@ using System;
 using System.Threading;
 using Janus.Debug;
 
-namespace Janus.Timer 
+namespace Janus.Timer
 {
     /// <summary>
     /// Given the timer that fired, so one callback can serve several timers.
     /// </summary>
     public delegate void TimerCallback(AsyncTimer firedBy);
 
-}
-
-namespace Janus.Timer
-{
     /// <summary>
     /// A named one-shot timer that calls Callback once, CreateTimer's time after it was set.
     /// </summary>

@@ -12,6 +12,7 @@ using Janus.Debug;
 using Janus.Comms;
 using Janus.Utils;
 using Janus.CWS;
+using Janus.MessageHandler;
 
 namespace Janus.Crestron.Liberty.IPEX6000
 {
@@ -22,7 +23,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
             IntegrationID = "Arranger";
 
             _jcws = JanusCwsHelper.Get;
-            _cwsPath = _jcws.RegisterCws((IJanusCws)this);
+            _cwsPath = _jcws.RegisterCws(this);
 
             SendConnStatus("DISCONNECTED", 0);
 
@@ -234,10 +235,10 @@ namespace Janus.Crestron.Liberty.IPEX6000
 
         private void ConnectionStateChanged(int newState, int oldState)
         {
-            if (newState == 0x7fff)
+            if (newState == MessageHandlerBase.CONNECTED)
             {
                 DBG.i("CONNECTED");
-                if (!_connected.GetValueOrDefault() && _connected.HasValue || !_connected.HasValue)
+                if (_connected != true)
                 {
                     _connected = true;
                     SendConnStatus("CONNECTED", 1);
@@ -247,7 +248,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
             else
             { 
                 DBG.i("DISCONNECTED");
-                if (_connected.GetValueOrDefault() && _connected.HasValue)
+                if (_connected == true)
                 {
                     _connected = false;
                     SendConnStatus("DISCONNECTED", 0);
@@ -302,7 +303,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
             }
         }
 
-        private void _saveDataToSotre()
+        private void _saveDataToStore()
         {
             using (DataStore ds = new DataStore("Liberty_Arranger"))
             {
@@ -313,18 +314,18 @@ namespace Janus.Crestron.Liberty.IPEX6000
                 }
                 catch (Exception ex)
                 {
-                    DBG.e("Could not _saveDataToSotre {0}", ex.ToString());
+                    DBG.e("Could not _saveDataToStore {0}", ex.ToString());
                 }
             }
         }
 
         private void _getDevices()
         {
-            const string cppCmd = "get devices all\r";
-            DBG.d("msg: " + cppCmd);
+            const string msg = "get devices all\r";
+            DBG.d("msg: " + msg);
 
             var handlers = new Dictionary<string, Action<string>> { { @"get devices success([^\r]*)\r", _handleGetDevices } };
-            _msgHandler.SendMessage(cppCmd, "GET_DEVICES_ALL", handlers);
+            _msgHandler.SendMessage(msg, "GET_DEVICES_ALL", handlers);
         }
 
         private void _handleDefault(string data)
@@ -435,18 +436,18 @@ namespace Janus.Crestron.Liberty.IPEX6000
 
         private void _getStatus(string name)
         {
-            string cppCmd = @"get status " + name + " ";
+            string msg = @"get status " + name + " ";
             var rxMatches = Regex.Match(name, @"RX(\d+)_");
             var txMatches = Regex.Match(name, @"TX(\d+)_");
 
             if (rxMatches.Success && txMatches.Success)
             {
-                cppCmd += @"decoder ";
+                msg += @"decoder ";
             }
 
-            cppCmd += @"video 0" + "\r";
+            msg += @"video 0" + "\r";
 
-            DBG.v("msg: " + cppCmd);
+            DBG.v("msg: " + msg);
             var handlers = new Dictionary<string, Action<string>>
                            {
                                {
@@ -457,14 +458,14 @@ namespace Janus.Crestron.Liberty.IPEX6000
                                                             }
                                }
                            };
-            _msgHandler.SendMessage(cppCmd, "GET_STATUS_" + name, handlers);
+            _msgHandler.SendMessage(msg, "GET_STATUS_" + name, handlers);
         }
 
         private void _getDisplayStatus(string name)
         {
-            string cppCmd = @"get display_status " + name + "\r";
+            string msg = @"get display_status " + name + "\r";
 
-            DBG.v("msg: " + cppCmd);
+            DBG.v("msg: " + msg);
             var handlers = new Dictionary<string, Action<string>>
                            {
                                {
@@ -475,14 +476,14 @@ namespace Janus.Crestron.Liberty.IPEX6000
                                                                     }
                                }
                            };
-            _msgHandler.SendMessage(cppCmd, "GET_DISPLAY_STATUS_" + name, handlers);
+            _msgHandler.SendMessage(msg, "GET_DISPLAY_STATUS_" + name, handlers);
         }
 
         private void _getVideoStatus(string name)
         {
-            string cppCmd = @"get video_status " + name + "\r";
+            string msg = @"get video_status " + name + "\r";
 
-            DBG.v("msg: " + cppCmd);
+            DBG.v("msg: " + msg);
             var handlers = new Dictionary<string, Action<string>>
                            {
                                {
@@ -493,7 +494,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
                                                                   }
                                }
                            };
-            _msgHandler.SendMessage(cppCmd, "GET_VIDEO_STATUS_" + name, handlers);
+            _msgHandler.SendMessage(msg, "GET_VIDEO_STATUS_" + name, handlers);
         }
 
         public void SetFastConfig(ushort aspect, ushort format, ushort output)
@@ -512,7 +513,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
                 settings.Format = FAST_VIDEO_FORMATS[format-1];
 
                 _matrixSettings[output] = settings;
-                _saveDataToSotre();
+                _saveDataToStore();
             }
         }
 
@@ -531,7 +532,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
                 settings.Format = SYNC_SCALE_VIDEO_FORMATS[format-1];
 
                 _matrixSettings[output] = settings;
-                _saveDataToSotre();
+                _saveDataToStore();
             }
         }
 
@@ -548,7 +549,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
 
                 settings.VideoMode = VIDEO_MODE_SYNC;
                 _matrixSettings[output] = settings;
-                _saveDataToSotre();
+                _saveDataToStore();
             }
         }
 
@@ -564,7 +565,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
 
                 settings.HdmiMode = HDMI_MODES[mode-1];
                 _matrixSettings[output] = settings;
-                _saveDataToSotre();
+                _saveDataToStore();
             }
         }
 
@@ -582,9 +583,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
                                    }
                                };
 
-                string cppCmd = "join audio_a " + txDevice.DeviceAlias + " " + rxDevice.DeviceAlias + "\r";
+                string msg = "join audio_a " + txDevice.DeviceAlias + " " + rxDevice.DeviceAlias + "\r";
 
-                _msgHandler.SendMessage(cppCmd, "JOIN_AUDIO_A_" + output, handlers);
+                _msgHandler.SendMessage(msg, "JOIN_AUDIO_A_" + output, handlers);
             }
         }
 
@@ -602,9 +603,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
                                    }
                                };
 
-                var cppCmd = string.Format("join usb {0} {1}\r", txDevice.DeviceAlias, rxDevice.DeviceAlias);
+                var msg = string.Format("join usb {0} {1}\r", txDevice.DeviceAlias, rxDevice.DeviceAlias);
 
-                _msgHandler.SendMessage(cppCmd, "JOIN_USB_" + output, handlers);
+                _msgHandler.SendMessage(msg, "JOIN_USB_" + output, handlers);
             }
         }
 
@@ -622,9 +623,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
                                    }
                                };
 
-                string cppCmd = "join audio_d " + txDevice.DeviceAlias + " " + rxDevice.DeviceAlias + "\r";
+                string msg = "join audio_d " + txDevice.DeviceAlias + " " + rxDevice.DeviceAlias + "\r";
 
-                _msgHandler.SendMessage(cppCmd, "JOIN_AUDIO_D_" + output, handlers);
+                _msgHandler.SendMessage(msg, "JOIN_AUDIO_D_" + output, handlers);
             }
         }
 
@@ -641,7 +642,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
 
                     if (settings.VideoMode != null)
                     {
-                        string cppCmd = string.Format("join {0} {1} {2}",
+                        string msg = string.Format("join {0} {1} {2}",
                             settings.VideoMode,
                             txDevice.DeviceAlias,
                             rxDevice.DeviceAlias);
@@ -649,25 +650,25 @@ namespace Janus.Crestron.Liberty.IPEX6000
                         if (settings.VideoMode == VIDEO_MODE_FAST &&
                             (settings.Aspect == ASPECT_STRETCH || settings.Aspect == ASPECT_CROP))
                         {
-                            cppCmd += " " + settings.Aspect;
+                            msg += " " + settings.Aspect;
                         }
 
                         if (settings.VideoMode == VIDEO_MODE_FAST || settings.VideoMode == VIDEO_MODE_SYNC_SCALE)
                         {
                             if (settings.Format != null)
                             {
-                                cppCmd += " size " + settings.Format.X + " " + settings.Format.Y;
+                                msg += " size " + settings.Format.X + " " + settings.Format.Y;
 
                                 if (settings.Format.FPS != null)
                                 {
-                                    cppCmd += " " + settings.Format.FPS;
+                                    msg += " " + settings.Format.FPS;
                                 }
                             }
                         }
 
-                        cppCmd += "\r";
+                        msg += "\r";
 
-                        DBG.v("msg: " + cppCmd);
+                        DBG.v("msg: " + msg);
 
                         var handlers = new Dictionary<string, Action<string>>
                                         {
@@ -676,7 +677,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
                                             }
                                         };
 
-                        _msgHandler.SendMessage(cppCmd, "JOIN_VIDEO" + output, handlers);
+                        _msgHandler.SendMessage(msg, "JOIN_VIDEO" + output, handlers);
                     }
                     else
                     {
@@ -703,9 +704,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
                                     }
                                 };
 
-                string cppCmd = "set audio_out " + rxDevice.DeviceAlias + " " + mode + "\r";
+                string msg = "set audio_out " + rxDevice.DeviceAlias + " " + mode + "\r";
 
-                _msgHandler.SendMessage(cppCmd, "SET_AUDIO_OUT_" + output , handlers);
+                _msgHandler.SendMessage(msg, "SET_AUDIO_OUT_" + output , handlers);
             }
         }
 
@@ -722,9 +723,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
                                     }
                                 };
 
-                string cppCmd = "set audio_source " + rxDevice.DeviceAlias + " " + audioSource + "\r";
+                string msg = "set audio_source " + rxDevice.DeviceAlias + " " + audioSource + "\r";
 
-                _msgHandler.SendMessage(cppCmd, "SET_AUDIO_SOURCE_" + output, handlers);
+                _msgHandler.SendMessage(msg, "SET_AUDIO_SOURCE_" + output, handlers);
             }
         }
 
@@ -736,7 +737,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
 
             switch (switchType)
             {
-                case 1: DBG.v("switch audio to analog input " + input);
+                case ANALOG_AUDIO: DBG.v("switch audio to analog input " + input);
                     _setAnalogAudioInput(input, output);
 
                     _setDecoderAnalogAudioSource(output, DECODER_ANALOG_FROM_ANALOG);
@@ -744,7 +745,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
 
                     break;
 
-                case 2: DBG.v("switch digital to analog input " + input);
+                case DIGITAL_AUDIO: DBG.v("switch digital to analog input " + input);
                     _setDigitalAudioInput(input, output);
 
                     _setDecoderAnalogAudioSource(output, DECODER_ANALOG_FROM_HDMI);
@@ -760,11 +761,11 @@ namespace Janus.Crestron.Liberty.IPEX6000
 
                     break;
 
-                case 3: DBG.v("switch video to analog input " + input);
+                case VIDEO: DBG.v("switch video to analog input " + input);
                     _setVideoInput(input, output);
                     break;
 
-                case 4: DBG.v("switch usb to analog input " + input);
+                case USB: DBG.v("switch usb to input " + input);
                     _setUsbInput(input, output);
                     break;
             }
@@ -787,9 +788,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
                 if (_txDevices.ContainsKey(id))
                 {
                     var txDevice = _txDevices[id];
-                    var cppCmd = "send serial " + txDevice.DeviceAlias + " \"" + data + "\"\r";
+                    var msg = "send serial " + txDevice.DeviceAlias + " \"" + data + "\"\r";
 
-                    _msgHandler.SendMessage(cppCmd, "SEND_SERIAL_" + txDevice.DeviceAlias, handlers);
+                    _msgHandler.SendMessage(msg, "SEND_SERIAL_" + txDevice.DeviceAlias, handlers);
                 }
             }
             else if (direction == OUT)
@@ -797,9 +798,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
                 if (_rxDevices.ContainsKey(id))
                 {
                     var rxDevice = _rxDevices[id];
-                    var cppCmd = "send serial " + rxDevice.DeviceAlias + " \"" + data + "\"\r";
+                    var msg = "send serial " + rxDevice.DeviceAlias + " \"" + data + "\"\r";
 
-                    _msgHandler.SendMessage(cppCmd, "SEND_SERIAL_" + rxDevice.DeviceAlias, handlers);
+                    _msgHandler.SendMessage(msg, "SEND_SERIAL_" + rxDevice.DeviceAlias, handlers);
                 }
             }
             else
@@ -825,9 +826,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
                 if (_txDevices.ContainsKey(id))
                 {
                     var txDevice = _txDevices[id];
-                    var cppCmd = "send ir " + txDevice.DeviceAlias + " " + Regex.Replace(data, @"\s+", "") + "\r";
+                    var msg = "send ir " + txDevice.DeviceAlias + " " + Regex.Replace(data, @"\s+", "") + "\r";
 
-                    _msgHandler.SendMessage(cppCmd, "SEND_IR_" + txDevice.DeviceAlias, handlers);
+                    _msgHandler.SendMessage(msg, "SEND_IR_" + txDevice.DeviceAlias, handlers);
                 }
             }
             else if (direction == OUT)
@@ -835,9 +836,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
                 if (_rxDevices.ContainsKey(id))
                 {
                     var rxDevice = _rxDevices[id];
-                    var cppCmd = "send ir " + rxDevice.DeviceAlias + " " + Regex.Replace(data, @"\s+", "") + "\r";
+                    var msg = "send ir " + rxDevice.DeviceAlias + " " + Regex.Replace(data, @"\s+", "") + "\r";
 
-                    _msgHandler.SendMessage(cppCmd, "SEND_IR_" + rxDevice.DeviceAlias, handlers);
+                    _msgHandler.SendMessage(msg, "SEND_IR_" + rxDevice.DeviceAlias, handlers);
                 }
             }
             else
@@ -857,9 +858,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
                                 }
                             };
 
-            var cppCmd = "preset load " + presetName + "\r";
-            DBG.v("msg: " + cppCmd);
-            _msgHandler.SendMessage(cppCmd, "LOAD_PRESET_" + presetName, handlers);
+            var msg = "preset load " + presetName + "\r";
+            DBG.v("msg: " + msg);
+            _msgHandler.SendMessage(msg, "LOAD_PRESET_" + presetName, handlers);
         }
 
         public void SendCEC(ushort id, string cmd)
@@ -877,9 +878,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
                                 }
                             };
 
-                var cppCmd = "send cec " + rxDevice.DeviceAlias + " " + cmd + "\r";
+                var msg = "send cec " + rxDevice.DeviceAlias + " " + cmd + "\r";
 
-                _msgHandler.SendMessage(cppCmd, "SEND_CEC_" + rxDevice.DeviceAlias, handlers);
+                _msgHandler.SendMessage(msg, "SEND_CEC_" + rxDevice.DeviceAlias, handlers);
             }
         }
 
@@ -963,11 +964,11 @@ namespace Janus.Crestron.Liberty.IPEX6000
         internal void handleNotifySource(string data)
         {
             DBG.d("handleNotifySource() " + data);
-            var display = Regex.Match(data, @"notify source\s+'(\w+)'\s+(\w+)", RegexOptions.IgnoreCase);
-            if (display.Success)
+            var source = Regex.Match(data, @"notify source\s+'(\w+)'\s+(\w+)", RegexOptions.IgnoreCase);
+            if (source.Success)
             {
-                string device = display.Groups[1].Value;
-                string state = display.Groups[2].Value;
+                string device = source.Groups[1].Value;
+                string state = source.Groups[2].Value;
 
                 DBG.v(string.Format("notify source device: {0} state: {1}", device, state));
                 _sendVideoSourceFeedback(device, state.Contains("true"));
@@ -1044,12 +1045,12 @@ namespace Janus.Crestron.Liberty.IPEX6000
 
         internal void handleNotifySerial(string data)
         {
-            DBG.d("handleNotifyNetwork() " + data);
-            var network = Regex.Match(data, @"notify serial\s+'(\w+)'\s+(.*)$", RegexOptions.IgnoreCase);
-            if (network.Success)
+            DBG.d("handleNotifySerial() " + data);
+            var serial = Regex.Match(data, @"notify serial\s+'(\w+)'\s+(.*)$", RegexOptions.IgnoreCase);
+            if (serial.Success)
             {
-                string device = network.Groups[1].Value;
-                string serialData = network.Groups[2].Value;
+                string device = serial.Groups[1].Value;
+                string serialData = serial.Groups[2].Value;
                 DBG.v(string.Format("notify serial device: {0} data: {1}", device, data));
 
                 var rx = Regex.Match(device, @"RX(\d+)", RegexOptions.IgnoreCase);
@@ -1096,12 +1097,12 @@ namespace Janus.Crestron.Liberty.IPEX6000
 
             context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
 
-            var p = context.Request.Path.IndexOf(_cwsPath);
-            var requestPath = p < 0 ? context.Request.Path : context.Request.Path.Remove(p, _cwsPath.Length);
+            var routeStart = context.Request.Path.IndexOf(_cwsPath);
+            var requestPath = routeStart < 0 ? context.Request.Path : context.Request.Path.Remove(routeStart, _cwsPath.Length);
             requestPath = requestPath.Trim('/');
 
-            string[] cws = requestPath.Split('/');
-            switch (cws.First().ToLower())
+            string[] path = requestPath.Split('/');
+            switch (path.First().ToLower())
             {
                 case "webview":
                     if (_webviewRequestHandler == null)
@@ -1129,7 +1130,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
                     break;
             }
 
-            if (cws.Last().ToLower() == "debug")
+            if (path.Last().ToLower() == "debug")
             {
                 DBG.BroadcastSetupFromContext(context);
             }

@@ -29,21 +29,21 @@ namespace Janus.Crestron.Liberty.IPEX6000
         #region ReceiveSerialData Event
         public delegate void ReceiveDataHandler(object o, SerialDataEventArgs e);
 
-        private ReceiveDataHandler bt;
+        private ReceiveDataHandler _receiveSerialData;
 
         public event ReceiveDataHandler ReceiveSerialData
         {
-            // Synchronized locks the instance for add and remove, so handlers combined into bt
-            // from different threads are not lost.
+            // Synchronized locks the instance for add and remove, so handlers combined into
+            // _receiveSerialData from different threads are not lost.
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                bt += value;
+                _receiveSerialData += value;
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                bt -= value;
+                _receiveSerialData -= value;
             }
         }
         #endregion ReceiveSerialData Event
@@ -119,9 +119,9 @@ namespace Janus.Crestron.Liberty.IPEX6000
             // Serial feedback reaches subscribers only when the event passes ExpectStrings(2) and
             // ExpectIntegers(1). Otherwise it is dropped without notice. Integers[0] becomes the
             // id and Strings[0], Strings[1] keep their order in the event args.
-            if (bt != null && e.ExpectStrings(2) && e.ExpectIntegers(1))
+            if (_receiveSerialData != null && e.ExpectStrings(2) && e.ExpectIntegers(1))
             {
-                bt(this, new SerialDataEventArgs((ushort)e.Integers[0], e.Strings[0], e.Strings[1]));
+                _receiveSerialData(this, new SerialDataEventArgs(e.Integers[0], e.Strings[0], e.Strings[1]));
             }
         }
 

@@ -145,15 +145,15 @@ namespace Janus.Crestron.Liberty.IPEX6000
                     // pattern needs a capture group, since group one is passed to the handler.
                     foreach (KeyValuePair<string, Action<string>> entry in lastSent.ResponseExpectedWithFunction) //Lets grab each expected response
                     {
-                        Match inBuf = Regex.Match(inputBuffer, entry.Key); //save the match
-                        if (inBuf.Success) //check for a successful match
+                        Match reply = Regex.Match(inputBuffer, entry.Key); //save the match
+                        if (reply.Success) //check for a successful match
                         {
-                            Console.WriteLine(inBuf.Index);
-                            Console.WriteLine(inBuf.Value);
+                            Console.WriteLine(reply.Index);
+                            Console.WriteLine(reply.Value);
                             matchFound = true;
-                            entry.Value.Invoke(inBuf.Groups[1].Value); //pass the first captured group to the handler
+                            entry.Value.Invoke(reply.Groups[1].Value); //pass the first captured group to the handler
                             // The reply is removed; any bytes after it stay for the next pass.
-                            inputBuffer = inputBuffer.Substring(inBuf.Index + inBuf.Length); //remove the reply from our buffer
+                            inputBuffer = inputBuffer.Substring(reply.Index + reply.Length); //remove the reply from our buffer
                             NetworkResponseReceived();
                             break;
                         }

@@ -105,7 +105,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 									}
 									catch (Exception e)
 									{
-										DBG.e(string.Format("Set Resoltion Error : {0}", e.ToString()));
+										DBG.e(string.Format("Set Resolution Error : {0}", e.ToString()));
 										throw;
 									}
 								}

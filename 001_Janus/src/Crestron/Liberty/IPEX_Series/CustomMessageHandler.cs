@@ -107,8 +107,8 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             if (lastSent == null)
             {
                 // got something when we weren't expecting anything
-                string ampPrompt = @"([^\r]*)\r";
-                Match m = Regex.Match(inputBuffer, ampPrompt, RegexOptions.Singleline);
+                string linePattern = @"([^\r]*)\r";
+                Match m = Regex.Match(inputBuffer, linePattern, RegexOptions.Singleline);
                 if (m.Success)
                 {
                     string data = m.Groups[1].Value;

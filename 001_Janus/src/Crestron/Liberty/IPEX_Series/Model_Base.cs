@@ -117,7 +117,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 			cmd = string.Format("send cec {0} {1}\r", device, data);
 		}
 
-		public virtual void GetLoadPresetCCmd(string presetName, out string cmd)
+		public virtual void GetLoadPresetCmd(string presetName, out string cmd)
 		{
 			cmd = string.Format("preset load {0}\r", presetName);
 		}

@@ -213,7 +213,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
         private bool ProcessDeviceListJson(string data, Action<string> configurationFeedback, out Dictionary<UInt16, TxDevice> txDevices, out Dictionary<UInt16, RxDevice> rxDevices) 
         {
 
-            bool exception = false;
+            bool hasBadDevice = false;
             txDevices = new Dictionary<UInt16, TxDevice>();
             rxDevices = new Dictionary<UInt16, RxDevice>();
 
@@ -249,13 +249,9 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                 {
                     string txNo = txDevice.Groups[1].Value;
                     string txName = txDevice.Groups[2].Value;
-                    UInt16 txNo_;
-
-                    txNo_ = UInt16.Parse(txNo);
-
                     DBG.v(String.Format("TX Device: {0}, Name : {1}, MAC: {2}", alias, txName, mac));
 
-                    txDevices[txNo_] = new TxDevice(alias, txName, mac);
+                    txDevices[UInt16.Parse(txNo)] = new TxDevice(alias, txName, mac);
 
                 }
 
@@ -265,13 +261,13 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                 if (!txDevice.Success && !rxDevice.Success)
                 {
                     configurationFeedback(string.Format("Invalid Device Configuration : {0}", alias));
-                    exception = true;
+                    hasBadDevice = true;
                 }
 
 
             }
 
-            return exception;
+            return hasBadDevice;
         }
         /// <summary>
         /// Accepts either a JSON object mapping alias to MAC, or older data made of quoted
@@ -280,7 +276,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
         /// </summary>
         public override bool ProcessDeviceList(string data, Action<string> configurationFeedback, out Dictionary<UInt16, TxDevice> txDevices, out Dictionary<UInt16, RxDevice> rxDevices)
         {
-            bool exception = false;
+            bool hasBadDevice = false;
             // The out parameters must be set before the try block, because the catch path fills
             // these same dictionaries.
             txDevices = new Dictionary<UInt16, TxDevice>();
@@ -294,7 +290,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                 // The input is parsed a second time inside ProcessDeviceListJson. The parse just
                 // above only decides which format is in use. An exception thrown inside the
                 // helper, such as a number too large for UInt16, is reported as a failure.
-                exception = ProcessDeviceListJson(data, configurationFeedback, out txDevices, out rxDevices);
+                hasBadDevice = ProcessDeviceListJson(data, configurationFeedback, out txDevices, out rxDevices);
 
             } catch
             {                
@@ -340,26 +336,22 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                         {
                             string txNo = txDevice.Groups[1].Value;
                             string txName = txDevice.Groups[2].Value;
-                            UInt16 txNo_;
-
-                            txNo_ = UInt16.Parse(txNo);
-
                             DBG.v(String.Format("TX Device: {0}, Name : {1}, MAC: {2}", alias, txName, mac));
 
-                            txDevices[txNo_] = new TxDevice(alias, txName, mac);
+                            txDevices[UInt16.Parse(txNo)] = new TxDevice(alias, txName, mac);
 
                         }
 
                         if (!txDevice.Success && !rxDevice.Success)
                         {
                             configurationFeedback(string.Format("Invalid Device Configuration : {0}", deviceSignal));
-                            exception = true;
+                            hasBadDevice = true;
                         }
                     }
 
                 }
             }
-            return exception;
+            return hasBadDevice;
         }
     }
 }

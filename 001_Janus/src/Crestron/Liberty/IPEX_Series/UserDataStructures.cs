@@ -32,7 +32,6 @@ public class RxDevice
 	public RxDevice(string deviceAlias, string name, string mac )
 	{
 		System.Text.RegularExpressions.Match m;
-		string idStr;
 		Name = name;
 		DeviceAlias = deviceAlias;
 		Mac = mac;
@@ -45,8 +44,7 @@ public class RxDevice
 		m = System.Text.RegularExpressions.Regex.Match(deviceAlias, @"RX(\d+)_([a-zA-Z0-9]+)");
 		if (m.Success)
 		{
-			idStr = m.Groups[1].Value;
-			Number = ushort.Parse(idStr);
+			Number = ushort.Parse(m.Groups[1].Value);
 		}
 		// These callbacks dereference Parent, which must be assigned before any level change
 		// occurs or they throw.

@@ -332,20 +332,20 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 
         public static int AnalogAudioSwitchType
         {
-            get { return 1; }
+            get { return ANALOG_AUDIO; }
         }
         public static int DigitalgAudioSwitchType
         {
-            get { return 2; }
+            get { return DIGITAL_AUDIO; }
         }
         public static int VideoSwitchType
         {
-            get { return 3; }
+            get { return VIDEO; }
         }
 
         public static int UsbSwitchType
         {
-            get { return 4; }
+            get { return USB; }
         }
 
         public void CreateTCPConnection(string Ip_Address, ushort Port)
@@ -382,7 +382,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
         }
         private void ConnectionStateChanged(int newState, int oldState)
         {
-            if (newState == 32767)
+            if (newState == MessageHandlerBase.CONNECTED)
             {
                 DBG.i("CONNECTED");
                 if (_connected == null || (_connected.HasValue && _connected.Value == false))
@@ -503,7 +503,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                 }
                 catch (Exception ex)
                 {
-                    DBG.e("Could not _saveDataToSotre {0}", ex.ToString());
+                    DBG.e("Could not _saveDataToStore {0}", ex.ToString());
                 }
             }
         }
@@ -556,10 +556,10 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             foreach (var pair in pairs)
             {
                 Console.WriteLine("pair: " + pair);
-                var tu = pair.Split(new char[] { ':' });
-                string rx = tu[0].Trim(new char[] { '"', ' ' });
-                string tx = tu[1].Trim(new char[] { '"', ' ' });
-                Console.WriteLine("TX: " + tx + ", TX: " + rx);
+                var rxTx = pair.Split(new char[] { ':' });
+                string rx = rxTx[0].Trim(new char[] { '"', ' ' });
+                string tx = rxTx[1].Trim(new char[] { '"', ' ' });
+                Console.WriteLine("TX: " + tx + ", RX: " + rx);
                 Match rxMatch = System.Text.RegularExpressions.Regex.Match(rx, @"RX(\d+)", RegexOptions.IgnoreCase);
                 if (rxMatch.Success)
                 {
@@ -585,9 +585,9 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             foreach (var pair in pairs)
             {
                 Console.WriteLine("pair: " + pair);
-                var tu = pair.Split(new char[] { ':' });
-                string rx = tu[0].Trim(new char[] { '"', ' ' });
-                string tx = tu[1].Trim(new char[] { '"', ' ' });
+                var rxTx = pair.Split(new char[] { ':' });
+                string rx = rxTx[0].Trim(new char[] { '"', ' ' });
+                string tx = rxTx[1].Trim(new char[] { '"', ' ' });
                 Console.WriteLine("TX: " + tx + ", RX: " + rx);
                 Match rxMatch = System.Text.RegularExpressions.Regex.Match(rx, @"RX(\d+)", RegexOptions.IgnoreCase);
                 if (rxMatch.Success)
@@ -601,7 +601,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                     }
                     if (mode == "audio")
                     {
-                        SendSwitchFeedback(rxIndex, txIndex, 1);
+                        SendSwitchFeedback(rxIndex, txIndex, ANALOG_AUDIO);
                     }
                     else if (mode == "usb")
                     {
@@ -1009,7 +1009,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                     _model.GetAnalogAudioLeaveCmd(rx.DeviceAlias, out msg);
                 }
                 _msgHandler.SendMessage(msg, "JOIN_AUDIO_A_" + output, resp);
-                SendSwitchFeedback(output, input, 1);
+                SendSwitchFeedback(output, input, ANALOG_AUDIO);
             }
         }
 
@@ -1118,7 +1118,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                         _model.GetDigitalAudioLeaveCmd(rx.DeviceAlias, out msg);
                     }
                     _msgHandler.SendMessage(msg, "JOIN_AUDIO_D_" + output, resp);
-                    SendSwitchFeedback(output, input, 2);
+                    SendSwitchFeedback(output, input, DIGITAL_AUDIO);
 
                 }
             }
@@ -1153,7 +1153,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                         {@"join [^\r]*\r",_handleDefault}
                     };
                     _msgHandler.SendMessage(msg, "JOIN_VIDEO" + output, resp);
-                    SendSwitchFeedback(output, input, 3);
+                    SendSwitchFeedback(output, input, VIDEO);
                 }
                 else
                 {
@@ -1207,13 +1207,13 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             DBG.d(string.Format("Execute SingleSwitch - output : {0}, input : {1}, type : {2}", output, input, switchType));
             switch (switchType)
             {
-                case 1:
+                case ANALOG_AUDIO:
                     DBG.v("switch audio to analog input " + input);
                     _setAnalogAudioInput(input, output);
                     _setDecoderAnalogAudioSource(output, DECODER_ANALOG_FROM_ANALOG);
                     _setDecoderHdmiAudioSource(output, DECODER_HDMI_FROM_ANALOG);
                     break;
-                case 2:
+                case DIGITAL_AUDIO:
                     DBG.v("switch digital to analog input " + input);
                     _setDigitalAudioInput(input, output);
                     _setDecoderAnalogAudioSource(output, DECODER_ANALOG_FROM_HDMI);
@@ -1226,16 +1226,16 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                         }
                     }
                     break;
-                case 3:
+                case VIDEO:
                     DBG.v("switch video to analog input " + input);
                     _setVideoInput(input, output);
                     break;
-                case 4:
+                case USB:
                     DBG.v("switch usb to input " + input);
                     _setUsbInput(input, output);
                     break;
 
-                case 5:
+                case USB_EXT:
                     DBG.v("switch usbext to input " + input);
                     _setUsbExtInput(input, output);
                     break;
@@ -1316,7 +1316,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             {
                 {@"preset load [^\r]*\r",_handleDefault}
             };
-            _model.GetLoadPresetCCmd(presetName, out msg);
+            _model.GetLoadPresetCmd(presetName, out msg);
             DBG.v("msg: " + msg);
             _msgHandler.SendMessage(msg, "LOAD_PRESET_" + presetName, resp);
         }
@@ -1824,11 +1824,11 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                     }
                     if (encType == "audio_a")
                     {
-                        SendSwitchFeedback(rxIndex, txIndex, 1);
+                        SendSwitchFeedback(rxIndex, txIndex, ANALOG_AUDIO);
                     }
                     else if (encType == "audio_d")
                     {
-                        SendSwitchFeedback(rxIndex, txIndex, 2);
+                        SendSwitchFeedback(rxIndex, txIndex, DIGITAL_AUDIO);
                     }
                     else if (encType == "usb")
                     {
@@ -1840,7 +1840,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                     }
                     else
                     {
-                        SendSwitchFeedback(rxIndex, txIndex, 3);
+                        SendSwitchFeedback(rxIndex, txIndex, VIDEO);
                     }
                 }
 
@@ -1849,24 +1849,24 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 
         internal void handleNotifySerial(string data)
         {
-            DBG.d("handleNotifyNetwork() " + data);
+            DBG.d("handleNotifySerial() " + data);
             var match = Regex.Match(data, @"notify serial\s+'(\w+)'\s+(.*)$", RegexOptions.IgnoreCase);
             if (match.Success)
             {
                 string device = match.Groups[1].Value;
-                string rx_ser_data = match.Groups[2].Value;
+                string serialData = match.Groups[2].Value;
                 DBG.v(string.Format("notify serial device: {0} data: {1}", device, data));
                 var rxNum = Regex.Match(device, @"RX(\d+)", RegexOptions.IgnoreCase);
                 if (rxNum.Success)
                 {
                     ushort index = ushort.Parse(rxNum.Groups[1].Value);
-                    SendSerialDataFeedback("OUT", index, rx_ser_data);
+                    SendSerialDataFeedback("OUT", index, serialData);
                 }
                 var txNum = Regex.Match(device, @"TX(\d+)", RegexOptions.IgnoreCase);
                 if (txNum.Success)
                 {
                     ushort index = ushort.Parse(txNum.Groups[1].Value);
-                    SendSerialDataFeedback("IN", index, rx_ser_data);
+                    SendSerialDataFeedback("IN", index, serialData);
                 }
             }
         }
@@ -1881,13 +1881,12 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             context.Response.StatusCode = statusCode;
             context.Response.Write(response, true);
         }
-        public void HandleCwsContext(HttpCwsContext objContext)
+        public void HandleCwsContext(HttpCwsContext context)
         {
-            HttpCwsContext context = (HttpCwsContext)objContext;
             DBG.d(string.Format("Liberty Handling : {0}", context.Request.Path));
             context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
-            int routeEnd = context.Request.Path.IndexOf(_cwsPath);
-            string requestPath = routeEnd < 0 ? context.Request.Path : context.Request.Path.Remove(routeEnd, _cwsPath.Length);
+            int routeStart = context.Request.Path.IndexOf(_cwsPath);
+            string requestPath = routeStart < 0 ? context.Request.Path : context.Request.Path.Remove(routeStart, _cwsPath.Length);
             requestPath = requestPath.Trim('/');
             string[] path =  requestPath.Split('/');
             switch(path.First().ToLower())
