@@ -98,7 +98,7 @@ namespace Janus.Utils {
                 m = IPV4_ADDRESS_PATTERN.Match(netMask);
 
                 // a flag to indicate whether an octet below 255 has been seen yet
-                bool aboveTwoFiftyFive = false;
+                bool belowTwoFiftyFive = false;
 
                 if (!m.Success) {
                     isValid = false;
@@ -108,14 +108,14 @@ namespace Janus.Utils {
 
                         // check if we already moved below 255. Then every octet for the rest of
                         // the way should be 0
-                        if (aboveTwoFiftyFive && octet != 0) {
+                        if (belowTwoFiftyFive && octet != 0) {
                             isValid = false;
                         }
 
                         // if 255, continue
                         // if less, check this...
                         else if (octet != 255) {
-                            aboveTwoFiftyFive = true;
+                            belowTwoFiftyFive = true;
 
                             // these are all the valid octets for an IPV4 mask
                             isValid = octet == 254 ||  // binary 11111110
@@ -150,11 +150,11 @@ namespace Janus.Utils {
                     // Uses the legacy classful rule: a first octet of 192 or more gives /24, 128
                     // or more gives /16, and anything lower gives /8. Returns null for a null or
                     // malformed address.
-                    int y = Int32.Parse(m.Groups[1].Captures[0].Value);
+                    int firstOctet = Int32.Parse(m.Groups[1].Captures[0].Value);
 
-                    if (y >= 192) {
+                    if (firstOctet >= 192) {
                         subnet = "255.255.255.0";
-                    } else if (y >= 128) {
+                    } else if (firstOctet >= 128) {
                         subnet = "255.255.0.0";
                     } else {
                         subnet = "255.0.0.0";

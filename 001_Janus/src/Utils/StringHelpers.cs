@@ -17,24 +17,24 @@ namespace Janus.Utils
             {
                 if (text.Contains(","))
                 {
-                    var tmp = text.Split(',');
+                    var pieces = text.Split(',');
 
-                    if (tmp != null)
+                    if (pieces != null)
                     {
-                        foreach(var str in tmp)
+                        foreach(var str in pieces)
                         {
                             // ensure that we weren't provided with an empty string.
                             if (!string.IsNullOrEmpty(str))
                             {
                                 if (str.Contains("-"))
                                 {
-                                    var re = str.Split('-');
+                                    var bounds = str.Split('-');
                                     // A piece like "3-" or "1-2-3" is skipped, as is a reversed
                                     // range such as "5-3".
-                                    if (re.Length == 2 && !string.IsNullOrEmpty(re[0]) && !string.IsNullOrEmpty(re[1]))
+                                    if (bounds.Length == 2 && !string.IsNullOrEmpty(bounds[0]) && !string.IsNullOrEmpty(bounds[1]))
                                     {
-                                        var start = int.Parse(re[0]);
-                                        var end = int.Parse(re[1]);
+                                        var start = int.Parse(bounds[0]);
+                                        var end = int.Parse(bounds[1]);
                                         if (start <= end)
                                         {
                                             var amountToTake = end - start + 1;

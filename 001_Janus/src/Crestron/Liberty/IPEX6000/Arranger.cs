@@ -429,7 +429,7 @@ namespace Janus.Crestron.Liberty.IPEX6000
                 }
                 else
                 {
-                    _sendConfigurationFeedback(String.Format("No Devices found."));
+                    _sendConfigurationFeedback("No Devices found.");
                 }
             }
         }
@@ -914,20 +914,20 @@ namespace Janus.Crestron.Liberty.IPEX6000
             var rx = Regex.Match(name, @"RX(\d+)", RegexOptions.IgnoreCase);
             if (rx.Success)
             {
-                var rxDevice = UInt16.Parse(rx.Groups[1].Value);
+                var rxIndex = UInt16.Parse(rx.Groups[1].Value);
                 if (OutputOnlineState != null)
                 {
-                    OutputOnlineState(this, new SimplPlusEvent(new List<ushort> { rxDevice, value }));
+                    OutputOnlineState(this, new SimplPlusEvent(new List<ushort> { rxIndex, value }));
                 }
             }
 
             var tx = Regex.Match(name, @"TX(\d+)", RegexOptions.IgnoreCase);
             if (tx.Success)
             {
-                var txDevice = UInt16.Parse(tx.Groups[1].Value);
+                var txIndex = UInt16.Parse(tx.Groups[1].Value);
                 if (InputOnlineState != null)
                 {
-                    InputOnlineState(this, new SimplPlusEvent(new List<ushort> { txDevice, value }));
+                    InputOnlineState(this, new SimplPlusEvent(new List<ushort> { txIndex, value }));
                 }
             }
         }
@@ -953,10 +953,10 @@ namespace Janus.Crestron.Liberty.IPEX6000
             var rx = Regex.Match(name, @"RX(\d+)", RegexOptions.IgnoreCase);
             if (rx.Success)
             {
-                var rxDevice = UInt16.Parse(rx.Groups[1].Value);
+                var rxIndex = UInt16.Parse(rx.Groups[1].Value);
                 if (OutputHotplug != null)
                 {
-                    OutputHotplug(this, new SimplPlusEvent(new List<ushort> { rxDevice, convertedValue }));
+                    OutputHotplug(this, new SimplPlusEvent(new List<ushort> { rxIndex, convertedValue }));
                 }
             }
         }
@@ -982,10 +982,10 @@ namespace Janus.Crestron.Liberty.IPEX6000
             var tx = Regex.Match(name, @"TX(\d+)", RegexOptions.IgnoreCase);
             if (tx.Success)
             {
-                var txDevice = UInt16.Parse(tx.Groups[1].Value);
+                var txIndex = UInt16.Parse(tx.Groups[1].Value);
                 if (InputHotplug != null)
                 {
-                    InputHotplug(this, new SimplPlusEvent(new List<ushort> { txDevice, convertedValue }));
+                    InputHotplug(this, new SimplPlusEvent(new List<ushort> { txIndex, convertedValue }));
                 }
             }
         }
@@ -1056,15 +1056,15 @@ namespace Janus.Crestron.Liberty.IPEX6000
                 var rx = Regex.Match(device, @"RX(\d+)", RegexOptions.IgnoreCase);
                 if (rx.Success)
                 {
-                    var rxDevice = UInt16.Parse(rx.Groups[1].Value);
-                    SendSerialDataFeedback("OUT", rxDevice, serialData);
+                    var rxIndex = UInt16.Parse(rx.Groups[1].Value);
+                    SendSerialDataFeedback("OUT", rxIndex, serialData);
                 }
 
                 var tx = Regex.Match(device, @"TX(\d+)", RegexOptions.IgnoreCase);
                 if (tx.Success)
                 {
-                    var txDevice = UInt16.Parse(tx.Groups[1].Value);
-                    SendSerialDataFeedback("IN", txDevice, serialData);
+                    var txIndex = UInt16.Parse(tx.Groups[1].Value);
+                    SendSerialDataFeedback("IN", txIndex, serialData);
                 }
             }
         }

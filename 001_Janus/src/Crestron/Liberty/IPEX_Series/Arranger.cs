@@ -804,7 +804,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                 else
                 {
                     _sendConfigurationFeedback(
-                        string.Format("No Devices found."));
+                        "No Devices found.");
                 }
             }
         }
@@ -1037,7 +1037,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                     }
                     else
                     {
-                        DBG.e(string.Format("INVALID USB TYPE"));
+                        DBG.e("INVALID USB TYPE");
                         return;
                     }
                 }
@@ -1077,7 +1077,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                     }
                     else
                     {
-                        DBG.e(string.Format("INVALID USB TYPE"));
+                        DBG.e("INVALID USB TYPE");
                         return;
                     }
                 }
@@ -1363,7 +1363,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
             PollMessageItem item = _poller.GetNextPollMessage();
             if (item != null)
             {
-                DBG.d(string.Format("OnSendPoll - Send Poll Message"));
+                DBG.d("OnSendPoll - Send Poll Message");
                 // Extract Message from poll item and send to message handler
                 MessageItem message = item.Msg;
                 _msgHandler.SendMessage(message.Message.ToString(), message.Tag, message.ResponseExpectedWithFunction);
@@ -1372,7 +1372,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 
         internal void AddVolumetoPoller()
         {
-            DBG.v(string.Format("AddVolumetoPoller"));
+            DBG.v("AddVolumetoPoller");
             MessageItem item;
             int pollMethod = Janus.Poller.Poller.PRIORITY_LOW;
             int pollType = Janus.Poller.Poller.POLL_REPEAT;
@@ -1383,7 +1383,7 @@ namespace Janus.Crestron.Liberty.IPEX_Series
                 };
             if (_model.VolumeFeature)
             {
-                DBG.v(string.Format("GetVolume"));
+                DBG.v("GetVolume");
                 foreach (KeyValuePair<ushort, RxDevice> entry in _rxDevices)
                 {
                     ushort index = entry.Key;
