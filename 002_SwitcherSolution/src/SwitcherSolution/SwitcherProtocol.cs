@@ -63,7 +63,7 @@ namespace SwitcherSolution
             : base(transport, id)
         {
             transport.Stop();
-            _simplComPort = ((SimplTransport)transport);
+            _simplComPort = (SimplTransport)transport;
             _switchSize = size;
             _driverPath = driverPath;
         }
@@ -138,11 +138,11 @@ namespace SwitcherSolution
             if (!string.IsNullOrEmpty(inputId) && !string.IsNullOrEmpty(outputId))
             {
                 DBG.i("RouteVideoInput, inputId ====> " + inputId + " , outputId ====> " + outputId);
-                ushort i = ushort.Parse(inputId.Replace("input", ""));
-                ushort o = ushort.Parse(outputId.Replace("output", ""));
+                ushort input = ushort.Parse(inputId.Replace("input", ""));
+                ushort output = ushort.Parse(outputId.Replace("output", ""));
                 // Argument order is output, then input; the third value selects what is switched,
-                // and audio routing uses 1 and 2 instead.
-                instance.SingleSwitch(o, i, 3);
+                // and audio routing uses the two audio switch types instead.
+                instance.SingleSwitch(output, input, (ushort)Arranger.VideoSwitchType);
 
             }
         }
@@ -151,12 +151,12 @@ namespace SwitcherSolution
             if (!string.IsNullOrEmpty(inputId) && !string.IsNullOrEmpty(outputId))
             {
                 DBG.i("RouteAudioInput, inputId ====> " + inputId + " , outputId ====> " + outputId);
-                ushort i = ushort.Parse(inputId.Replace("input", ""));
-                ushort o = ushort.Parse(outputId.Replace("output", ""));
-                // Audio routing sends two switches, values 1 and 2, for the same output and input
-                // pair.
-                instance.SingleSwitch(o, i, 1);
-                instance.SingleSwitch(o, i, 2);
+                ushort input = ushort.Parse(inputId.Replace("input", ""));
+                ushort output = ushort.Parse(outputId.Replace("output", ""));
+                // Audio routing sends two switches, analog and digital, for the same output and
+                // input pair.
+                instance.SingleSwitch(output, input, (ushort)Arranger.AnalogAudioSwitchType);
+                instance.SingleSwitch(output, input, (ushort)Arranger.DigitalgAudioSwitchType);
 
             }
         }
@@ -174,9 +174,9 @@ namespace SwitcherSolution
 
         protected override void SendDataToComPort(AudioVideoExtenderComPort port, string data, object[] parameters)
         {
-            DBG.i(string.Format("SendDataToComPort : {0} - {1}", ((AudioVideoExtenderPort)port).Id, data));
+            DBG.i(string.Format("SendDataToComPort : {0} - {1}", port.Id, data));
 
-            var match = COMM_PORT_PATTERN.Match(((AudioVideoExtenderPort)port).Id);
+            var match = COMM_PORT_PATTERN.Match(port.Id);
             // Ids that do not match the pattern are dropped without any error.
             if (match.Success)
             {
@@ -188,7 +188,7 @@ namespace SwitcherSolution
                 // Each byte is sent as a "\x" escaped hex pair; the prefix is added here because
                 // the separator falls only between bytes.
                 var hexData = "\\x" + Debug.hexify(byteData, 64u, "\\x");
-                DBG.i(string.Format("SendDataToComPort Hexify : {0} - {1}", ((AudioVideoExtenderPort)port).Id, hexData));
+                DBG.i(string.Format("SendDataToComPort Hexify : {0} - {1}", port.Id, hexData));
 
                 instance.SendSerialData(direction, portId, hexData);
             }
@@ -233,12 +233,12 @@ namespace SwitcherSolution
 
         protected override void SendDataToCecPort(AudioVideoExtenderCecPort port, string data, object[] parameters)
         {
-            DBG.d(string.Format("SendDataToCecPort - Sending to : {0}", ((AudioVideoExtenderPort)port).Id));
+            DBG.d(string.Format("SendDataToCecPort - Sending to : {0}", port.Id));
             // Only ids containing "cecOutput" are sent; what follows the prefix must convert to a
             // ushort, as in "cecOutput4" for port 4.
-            if (((AudioVideoExtenderPort)port).Id.Contains("cecOutput"))
+            if (port.Id.Contains("cecOutput"))
             {
-                instance.SendCEC(Convert.ToUInt16(((AudioVideoExtenderPort)port).Id.Replace("cecOutput", "")), CECStringToHex(data));
+                instance.SendCEC(Convert.ToUInt16(port.Id.Replace("cecOutput", "")), CECStringToHex(data));
             }
         }
 
