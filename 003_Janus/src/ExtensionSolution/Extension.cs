@@ -25,7 +25,7 @@ namespace ExtensionSolution
         {
             // Only the first word selects the handler; the whole split array, including that word,
             // is passed on.
-            string[] commandSplit = cmd.ToString().Split(' ');
+            string[] commandSplit = cmd.Split(' ');
             if(commandSplit[0].ToLower().Contains("debug"))
             {
                 Janus.Debug.Debug.ConsoleCommand(commandSplit);
@@ -57,7 +57,7 @@ namespace ExtensionSolution
         private List<String> _presetFriendlyNames;
         private List<String> _presetCmdNames;
 
-        private ArrangerComms _arranger;
+        private ArrangerComms _arrangerComms;
         #endregion
 
         public Extension() : base()
@@ -71,7 +71,7 @@ namespace ExtensionSolution
 
 
             // Create a new Arranger Comms object
-            _arranger = new ArrangerComms();
+            _arrangerComms = new ArrangerComms();
         }
         /// <summary>
         /// Initializes the transport, the device protocol variables and the user-interface.
@@ -82,10 +82,10 @@ namespace ExtensionSolution
             this.ConnectionTransport = new GenericTransport();
 
             //Create our device protocol, passing in our transport and the id of this extension.
-            ExtensionProtocol ep = new ExtensionProtocol(this.ConnectionTransport, this.Id);
+            ExtensionProtocol protocol = new ExtensionProtocol(this.ConnectionTransport, this.Id);
 
             //Initialize the abstract class with this device protocol.
-            DeviceProtocol = ep;
+            DeviceProtocol = protocol;
 
             // Must run before subscribing below, and the UI binding further down depends on the
             // protocol being in place.
@@ -93,7 +93,7 @@ namespace ExtensionSolution
 
             // Attribute changes fill the name and command lists that the button handlers read when
             // pressed.
-            ep.UserAttributeChanged += onUserAttributeChanged;
+            protocol.UserAttributeChanged += onUserAttributeChanged;
 
             #region Init the UI
 
@@ -110,10 +110,10 @@ namespace ExtensionSolution
             #endregion
 
             // Set the connection status and bind the connection status
-            Connected = _arranger.Connected;
+            Connected = _arrangerComms.Connected;
             // From here on, controller connection changes update Connected through the handler
             // below.
-            _arranger.ConnectionStateDelegate = _onHandleConnectionStateDelegate;
+            _arrangerComms.ConnectionStateDelegate = _onHandleConnectionStateDelegate;
 
             Commit();
         }
@@ -180,32 +180,32 @@ namespace ExtensionSolution
             _presetButton1.Action.OnCommand += (sender, e) =>
             {
                 DBG.i("Preset Button 1 Has been pressed");
-                _arranger.LoadPreset(_presetCmdNames[0]);
+                _arrangerComms.LoadPreset(_presetCmdNames[0]);
             };
             _presetButton2.Action.OnCommand += (sender, e) =>
             {
                 DBG.i("Preset Button 2 Has been pressed");
-                _arranger.LoadPreset(_presetCmdNames[1]);
+                _arrangerComms.LoadPreset(_presetCmdNames[1]);
             };
             _presetButton3.Action.OnCommand += (sender, e) =>
             {
                 DBG.i("Preset Button 3 Has been pressed");
-                _arranger.LoadPreset(_presetCmdNames[2]);
+                _arrangerComms.LoadPreset(_presetCmdNames[2]);
             };
             _presetButton4.Action.OnCommand += (sender, e) =>
             {
                 DBG.i("Preset Button 4 Has been pressed");
-                _arranger.LoadPreset(_presetCmdNames[3]);
+                _arrangerComms.LoadPreset(_presetCmdNames[3]);
             };
             _presetButton5.Action.OnCommand += (sender, e) =>
             {
                 DBG.i("Preset Button 5 Has been pressed");
-                _arranger.LoadPreset(_presetCmdNames[4]);
+                _arrangerComms.LoadPreset(_presetCmdNames[4]);
             };
             _presetButton6.Action.OnCommand += (sender, e) =>
             {
                 DBG.i("Preset Button 6 Has been pressed");
-                _arranger.LoadPreset(_presetCmdNames[5]);
+                _arrangerComms.LoadPreset(_presetCmdNames[5]);
             };
 
             _headerText.Label = "Select video wall preset to recall";
@@ -292,7 +292,7 @@ namespace ExtensionSolution
             }
             // Runs after every attribute, including Support, so labels follow each name change.
             _updatePresetButtons();
-            DBG.v(String.Format("onUserAttributeChanged - No Errors Here"));
+            DBG.v("onUserAttributeChanged - No Errors Here");
         }
         #endregion
 
@@ -306,7 +306,7 @@ namespace ExtensionSolution
         {
             // Unlike the buttons, this path skips empty commands.
             if (!string.IsNullOrEmpty(value))
-                _arranger.LoadPreset(value);
+                _arrangerComms.LoadPreset(value);
         }
 
 
@@ -353,9 +353,6 @@ namespace ExtensionSolution
         private void _onHandleConnectionStateDelegate(ushort state, SimplSharpString status)
         {
             Connected = state == 1;
-
-
-            return;
         }
 
         #region Dispose

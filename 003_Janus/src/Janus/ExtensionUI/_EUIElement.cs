@@ -357,13 +357,13 @@ namespace Janus.ExtensionUI
         protected const string ACTIONPARAMETERS_ATTR = "actionparameters";
         protected const string NAVIGATIONPARAMETERS_ATTR = "navigationparameters";
 
-        [XmlAttribute("label")]
+        [XmlAttribute(LABEL_ATTR)]
         public string label;
-        [XmlAttribute("icon")]
+        [XmlAttribute(ICON_ATTR)]
         public string icon;
         [XmlAttribute]
         public string action;
-        [XmlAttribute("actionparameters")]
+        [XmlAttribute(ACTIONPARAMETERS_ATTR)]
         public string actionparameters;
         [XmlAttribute]
         public string navigation;
