@@ -131,19 +131,19 @@ namespace SwitcherSolution
             instance.SetModel((ushort)_modelId);
             instance.SetDriverPath(_driverPath);
             instance.ConnectionStateDelegate = instance_ConnectionStatus;
-            instance.ReceiveSerialData += new ArrangerComms.ReceiveDataHandler(instance_ReceiveSerialData);
-            instance.OutputVolumeChanged += new ArrangerComms.VolumeHandler(instance_OutputVolumeChanged);
-            instance.MuteFeedbackDelegate = (instance_MuteStatus);
+            instance.ReceiveSerialData += instance_ReceiveSerialData;
+            instance.OutputVolumeChanged += instance_OutputVolumeChanged;
+            instance.MuteFeedbackDelegate = instance_MuteStatus;
 
             // The one-shot timer defers CreateTCPConnection by _startTime, so the base
             // initialisation finishes before the device link is opened.
             _startTimer = new AsyncTimer("start");
-            _startTimer.Callback = new TimerCallback(startTimeOut);
+            _startTimer.Callback = startTimeOut;
             _startTimer.CreateTimer(_startTime);
         }
         private void startTimeOut(AsyncTimer firedBy)
         {
-            DBG.d("_pollTimeOut()");
+            DBG.d("startTimeOut()");
 
             // The timer is released before connecting so it cannot fire again; Dispose checks for
             // null because it may already be gone.
@@ -288,7 +288,7 @@ namespace SwitcherSolution
             DBG.i(string.Format("instance_ReceiveSerialData : {0} : {1} - {2}", e.Direction, e.Id, e.Data));
 
             // get the port based on the returned direction and id
-            AudioVideoExtender avExtender = base.GetExtenderByApiIdentifier(e.Direction + "PUT" + "#" + e.Id.ToString());
+            AudioVideoExtender avExtender = base.GetExtenderByApiIdentifier(e.Direction + "PUT#" + e.Id.ToString());
 
             if (avExtender != null)
             {
