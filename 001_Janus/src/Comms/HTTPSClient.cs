@@ -124,8 +124,8 @@ namespace Janus.Comms
                         var httpsException = ex as HttpsException;
                         // A failed request may still carry a response, such as an error page; it
                         // is wrapped so callers can read it, and is null when there was none.
-                        CrestronClientResponseHTTPS cex = (httpsException.Response == null) ? null : new CrestronClientResponseHTTPS(httpsException.Response);
-                        ex = new HTTPCrestronException(cex, httpsException);
+                        CrestronClientResponseHTTPS errorResponse = (httpsException.Response == null) ? null : new CrestronClientResponseHTTPS(httpsException.Response);
+                        ex = new HTTPCrestronException(errorResponse, httpsException);
                     }
 
                     // Rethrowing with "throw ex" resets the stack trace; the original was logged

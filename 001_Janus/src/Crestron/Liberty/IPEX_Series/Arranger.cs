@@ -548,9 +548,9 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 
         private void handleGetStatusUSB_EXT(string data)
         {
-            var tmp = data.Replace("get matrix success ", "");
+            var matrixJson = data.Replace("get matrix success ", "");
             DBG.v("handleGetStatusUSB_EXT: " + data);
-            var matrix = tmp.Trim(new char[] { '{', '}' });
+            var matrix = matrixJson.Trim(new char[] { '{', '}' });
             // An empty matrix ("{}") gives no pairs.
             var pairs = matrix.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var pair in pairs)
@@ -577,9 +577,9 @@ namespace Janus.Crestron.Liberty.IPEX_Series
 
         private void handleGetStatus(string data, string mode)
         {
-            var tmp = data.Replace("get matrix success ", "");
+            var matrixJson = data.Replace("get matrix success ", "");
             DBG.v("handleGetStatus: " + data);
-            var matrix = tmp.Trim(new char[] { '{', '}' });
+            var matrix = matrixJson.Trim(new char[] { '{', '}' });
             // An empty matrix ("{}") gives no pairs.
             var pairs = matrix.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (var pair in pairs)
